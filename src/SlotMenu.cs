@@ -414,7 +414,7 @@ namespace CosmeticsMenuPlus
         {
             browseTab = Ui.MakeButton(left, "Browse", new Vector2(-248f, 225f), new Vector2(104f, 32f), "Browse", () => SetView(false), 15f);
             wearingTab = Ui.MakeButton(left, "Wearing", new Vector2(-138f, 225f), new Vector2(104f, 32f), "Current", () => SetView(true), 15f);
-            search = Ui.InputField(left, new Vector2(111f, 225f), new Vector2(378f, 32f), "Search cosmetics");
+            search = Ui.InputField(left, new Vector2(111f, 225f), new Vector2(378f, 32f), "Search cosmetics", 15f);
             // The value is trimmed before queuing, so adding only spaces does not start a new
             // search.
             search.onValueChanged.AddListener(v => SearchDebounce.Queue(v.Trim()));

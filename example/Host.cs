@@ -155,9 +155,13 @@ public class Host
     private void Show(Transform t, int depth, string name = null)
     {
         StringBuilder line = new StringBuilder(new string(' ', depth * 2) + (name ?? t.name));
+        int bare = line.Length;
         Describe(t, line);
-        // A button's plain labels are shown on its own line, to keep the tree short.
-        foreach (Transform c in t) if (IsLabel(c)) Describe(c, line);
+        // A part that shows nothing and holds nothing is left out (e.g. a colour dot that is off).
+        if (depth > 0 && line.Length == bare && !t.Cast<Transform>().Any(c => c.gameObject.activeSelf)) return;
+        // A button's labels go on its own line, to keep the tree short.
+        bool button = t.GetComponent<Button>() != null;
+        foreach (Transform c in t) if (button && IsLabel(c) && c.GetComponent<TMP_Text>().text.Length > 0) Describe(c, line);
         Print(line.ToString());
         // An input field and a slider show their value; their parts add nothing.
         if (t.GetComponent<TMP_InputField>() != null || t.GetComponent<Slider>() != null) return;
@@ -166,14 +170,14 @@ public class Host
         {
             int i = seen.TryGetValue(c.name, out int n) ? n : 0;
             seen[c.name] = i + 1;
-            if (!c.gameObject.activeSelf || IsLabel(c)) continue;
+            // Of the 3D objects (the preview model, the scrap model) only the paths to what is drawn.
+            if (!c.gameObject.activeSelf || (button && IsLabel(c)) || (!(c is RectTransform) && c.GetComponentInChildren<Renderer>() == null)) continue;
             bool twin = t.Cast<Transform>().Count(x => x.name == c.name) > 1;
             Show(c, depth + 1, twin ? c.name + "[" + i + "]" : c.name);
         }
     }
 
-    private static bool IsLabel(Transform t) =>
-        t.name == "Label" && t.childCount == 0 && t.gameObject.activeSelf && t.GetComponent<TMP_Text>() != null;
+    private static bool IsLabel(Transform t) => t.name == "Label" && t.childCount == 0 && t.GetComponent<TMP_Text>() != null;
 
     private static void Describe(Transform t, StringBuilder line)
     {
@@ -192,6 +196,12 @@ public class Host
         if (slider != null) line.Append(" slider " + slider.value.ToString("0.##", Inv));
         TMP_InputField field = t.GetComponent<TMP_InputField>();
         if (field != null) line.Append(" input \"" + field.text + "\"");
+        if (!Mathf.Approximately(t.localScale.x, 1f)) line.Append(" scale " + t.localScale.x.ToString("0.##", Inv));
+        int turned = (Mathf.RoundToInt(t.localRotation.eulerAngles.y) % 360 + 360) % 360;
+        if (turned != 0 && !(t is RectTransform)) line.Append(" turned " + turned);
+        Renderer renderer = t.GetComponent<Renderer>();
+        Material m = renderer != null && renderer.enabled ? renderer.sharedMaterial : null;
+        if (m != null) line.Append(" material " + m.name + (m.HasProperty("_BaseColor") ? " " + Hex(m.GetColor("_BaseColor")) : ""));
     }
 
     private static string Hex(Color c) =>
@@ -494,7 +504,7 @@ public class Host
         if (sentSeen >= box.Count) Print("nothing sent");
         for (; sentSeen < box.Count; sentSeen++)
         {
-            SentMessage m = box[sentSeen];
+            var m = box[sentSeen];
             string values = m.Data.Length + " bytes";
             if (Layouts.TryGetValue(m.Name, out string layout))
             {
@@ -546,6 +556,8 @@ public class Host
     private T Need<T>(string path) where T : Component
     {
         Transform t = Find(path) ?? throw Fail("no object at " + path);
+        // The event system reaches only what is on screen.
+        if (!t.gameObject.activeInHierarchy) throw Fail(path + " is hidden");
         return t.GetComponent<T>() ?? throw Fail(path + " has no " + typeof(T).Name);
     }
 
@@ -558,7 +570,7 @@ public class Host
         return null;
     }
 
-    // Breadth-first, so the nearest object of a name wins.
+    // Breadth-first through what is shown, so the nearest visible object of a name wins.
     private static IEnumerable<Transform> Below(Transform root)
     {
         Queue<Transform> queue = new Queue<Transform>();
@@ -567,7 +579,7 @@ public class Host
         {
             Transform t = queue.Dequeue();
             yield return t;
-            foreach (Transform c in t) queue.Enqueue(c);
+            foreach (Transform c in t) if (c.gameObject.activeSelf) queue.Enqueue(c);
         }
     }
 }

@@ -96,11 +96,12 @@ namespace UnityEngine
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
-        // Depth first, this object first; without includeInactive only objects active in the hierarchy.
+        // Depth first. As the engine's docs say, this object is always searched and, without
+        // includeInactive, only the active children below it.
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var found = new List<T>();
-            if (includeInactive || activeInHierarchy) Collect(found, includeInactive);
+            Collect(found, includeInactive);
             return found.ToArray();
         }
 

@@ -87,14 +87,5 @@ namespace UnityEngine.EventSystems
             }
             return handlers.Count > 0;
         }
-
-        // The object itself or its nearest parent that handles T, as the input module finds the click target.
-        public static GameObject GetEventHandler<T>(GameObject root) where T : IEventSystemHandler
-        {
-            for (Transform t = root != null ? root.transform : null; t != null; t = t.parent)
-                foreach (Component c in t.GetComponents<Component>())
-                    if (ShouldSend<T>(c)) return t.gameObject;
-            return null;
-        }
     }
 }

@@ -34,7 +34,7 @@ namespace UnityEngine.InputSystem
         private Keyboard()
         {
             foreach (Key k in Enum.GetValues(typeof(Key)))
-                if (k != Key.None) keys[k] = new KeyControl(k);
+                if (k != Key.None) keys[k] = new KeyControl();
         }
 
         public KeyControl this[Key key] => keys[key];
@@ -103,9 +103,7 @@ namespace UnityEngine.InputSystem.Controls
 
     public class KeyControl : ButtonControl
     {
-        internal KeyControl(Key key) => keyCode = key;
-
-        public Key keyCode { get; }
+        internal KeyControl() { }
     }
 
     public class Vector2Control

@@ -89,18 +89,18 @@ namespace Unity.Netcode
         }
     }
 
+    // Stand-in only: a named message sent to another client, as the host example reads it.
+    public class SentMessage
+    {
+        public string Name;
+        public ulong ClientId;
+        public NetworkDelivery Delivery;
+        public byte[] Data;
+    }
+
     public class CustomMessagingManager
     {
         public delegate void HandleNamedMessageDelegate(ulong senderClientId, FastBufferReader messagePayload);
-
-        // Stand-in only: a named message sent to another client, as the host example reads it.
-        public class SentMessage
-        {
-            public string Name;
-            public ulong ClientId;
-            public NetworkDelivery Delivery;
-            public byte[] Data;
-        }
 
         private readonly NetworkManager manager;
         private readonly Dictionary<string, HandleNamedMessageDelegate> handlers = new Dictionary<string, HandleNamedMessageDelegate>();
@@ -148,7 +148,6 @@ namespace Unity.Netcode
             => b = new Buffer { Data = new byte[size], Max = Math.Max(size, maxSize) };
 
         public int Capacity => b.Data.Length;
-        public int MaxCapacity => b.Max;
         public int Length => b.Length;
 
         public void Dispose() { }
@@ -215,9 +214,6 @@ namespace Unity.Netcode
             b = new Buffer { Data = data };
         }
 
-        public int Length => b.Data.Length;
-        public int Position => b.Position;
-
         public void Dispose() { }
 
         public void ReadValueSafe(out int value) => value = (int)Take(sizeof(int));
@@ -252,22 +248,10 @@ namespace Unity.Netcode
         public virtual T Value { get; set; }
     }
 
-    public sealed class NetworkObject : MonoBehaviour
-    {
-        public ulong OwnerClientId { get; private set; }
-        public bool IsOwner => NetworkManager.Singleton != null && OwnerClientId == NetworkManager.Singleton.LocalClientId;
-
-        public void ChangeOwnership(ulong newOwnerClientId) => OwnerClientId = newOwnerClientId;
-    }
-
     public abstract class NetworkBehaviour : MonoBehaviour
     {
         public NetworkManager NetworkManager => NetworkManager.Singleton;
-        public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
         public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
-        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
-        public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
-        public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : NetworkManager.ServerClientId;
     }
 }

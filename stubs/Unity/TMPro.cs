@@ -7,17 +7,13 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions
-    {
-        TopLeft = 257, Top = 258, TopRight = 260,
-        Left = 513, Center = 514, Right = 516,
-        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028,
-    }
+    // Values as in TextMeshPro.
+    public enum TextAlignmentOptions { TopLeft = 257, Left = 513, Center = 514, Right = 516 }
 
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3 }
+    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1 }
 
     [Flags]
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
+    public enum FontStyles { Normal = 0, Italic = 2 }
 
     public class TMP_FontAsset : ScriptableObject { }
 

@@ -162,8 +162,6 @@ namespace UnityEngine.UI
 
         public virtual float value { get => m_Value; set => Set(value); }
 
-        public virtual void SetValueWithoutNotify(float input) => Set(input, false);
-
         protected virtual void Set(float input, bool sendCallback = true)
         {
             float v = Mathf.Clamp(input, m_MinValue, m_MaxValue);

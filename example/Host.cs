@@ -104,9 +104,11 @@ public class Host
     }
 
     // An object path from the canvas, as `show` prints it; it may also start at any object below
-    // the canvas ("Item_red_cap"), and name[i] picks the i-th child of that name.
+    // the canvas ("Item_red_cap"), or with '/' at a root object ("/Player1"); name[i] picks the
+    // i-th child of that name.
     public Transform Find(string path)
     {
+        if (path.StartsWith("/")) return GameObject.Find(path.Substring(1))?.transform;
         Transform t = Canvas();
         if (t == null || string.IsNullOrEmpty(path)) return t;
         string[] parts = path.Trim('/').Split('/');
@@ -138,11 +140,10 @@ public class Host
             case "sent": Sent(); break;
             case "files": Files(); break;
             case "quit": break;
-            default: throw Fail("unknown command " + a[0] + " (show click rightclick type slide key drag scroll wait quickmenu host join leave land connect disconnect receive sent files quit)");
+            default: throw Fail("unknown command " + a[0]);
         }
     }
 
-    // ------------------------------------------------------------------ screen
 
     private Transform Canvas()
     {
@@ -207,7 +208,6 @@ public class Host
     private static string Hex(Color c) =>
         "#" + string.Concat(new[] { c.r, c.g, c.b, c.a }.Take(c.a < 1f ? 4 : 3).Select(v => Mathf.RoundToInt(Mathf.Clamp01(v) * 255f).ToString("X2")));
 
-    // ------------------------------------------------------------------ input
 
     private static Vector2 Centre(Transform t) => RectTransformUtility.WorldToScreenPoint(null, t.position);
 
@@ -294,21 +294,20 @@ public class Host
         for (int i = 0; i < n; i++) Engine.RunFrame();
     }
 
-    // ------------------------------------------------------------------ the game
 
-    private GameObject Obj(string name, Transform parent = null, params System.Type[] components)
+    // A root object of the open scene with one component.
+    private T Make<T>(string name) where T : Component
     {
-        GameObject go = new GameObject(name, components);
-        if (parent != null) go.transform.SetParent(parent, false);
-        else scene.Add(go);
-        return go;
+        GameObject go = new GameObject(name, typeof(T));
+        scene.Add(go);
+        return go.GetComponent<T>();
     }
 
     private void OpenMainMenu()
     {
         inGame = false;
         // The mod hooks MenuManager.Awake to spawn its GUI, which the plugin then rebuilds.
-        Obj("MenuManager", null, typeof(MenuManager));
+        Make<MenuManager>("MenuManager");
     }
 
     private void CloseScene()
@@ -327,28 +326,30 @@ public class Host
         CloseScene();
         inGame = true;
 
-        GameObject ui = Obj("UI", Obj("Systems").transform);
-        GameObject canvas = Obj("Canvas", ui.transform, typeof(RectTransform), typeof(Canvas));
-        canvas.GetComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
-        gameCanvas = canvas.transform;
+        // The game's HUD canvas, where the mod puts its in-game GUI.
+        Transform ui = new GameObject("UI").transform;
+        ui.SetParent(Make<Transform>("Systems"), false);
+        gameCanvas = new GameObject("Canvas", typeof(RectTransform)).transform;
+        gameCanvas.SetParent(ui, false);
+        gameCanvas.gameObject.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
 
-        NetworkManager nm = Obj("NetworkManager", null, typeof(NetworkManager)).GetComponent<NetworkManager>();
+        NetworkManager nm = Make<NetworkManager>("NetworkManager");
         if (asHost) nm.StartHost(); else nm.StartClient();
         sentSeen = 0;
 
-        StartOfRound round = Obj("StartOfRound", null, typeof(StartOfRound)).GetComponent<StartOfRound>();
+        StartOfRound round = Make<StartOfRound>("StartOfRound");
         round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
-        round.allItemsList.itemsList = items.ToList();
+        round.allItemsList.itemsList.AddRange(items);
         round.unlockablesList = ScriptableObject.CreateInstance<UnlockablesList>();
-        round.unlockablesList.unlockables = new List<UnlockableItem>();
+        // The suits on the rack, each with its unlockable of the same index.
         string[] suitNames = { "Orange suit", "Green suit", "Hazard suit", "Pajama suit" };
-        Color[] suitColours = { new Color(0.9f, 0.45f, 0.1f), new Color(0.2f, 0.55f, 0.25f), new Color(0.95f, 0.8f, 0.1f), new Color(0.45f, 0.5f, 0.85f) };
+        float[] suitHues = { 0.07f, 0.35f, 0.14f, 0.62f };
         UnlockableSuit[] suits = new UnlockableSuit[suitNames.Length];
         for (int i = 0; i < suits.Length; i++)
         {
-            Material material = MakeMaterial(suitNames[i], suitColours[i], striped: true);
+            Material material = MakeMaterial(suitNames[i], Color.HSVToRGB(suitHues[i], 0.8f, 0.9f), striped: true);
             round.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = suitNames[i], suitMaterial = material });
-            suits[i] = Obj("Suit" + i, null, typeof(UnlockableSuit)).GetComponent<UnlockableSuit>();
+            suits[i] = Make<UnlockableSuit>("Suit" + i);
             suits[i].syncedSuitID.Value = i;
             suits[i].suitMaterial = material;
         }
@@ -357,7 +358,7 @@ public class Host
         players = new PlayerControllerB[4];
         for (int i = 0; i < players.Length; i++)
         {
-            PlayerControllerB p = Obj("Player" + i, null, typeof(PlayerControllerB)).GetComponent<PlayerControllerB>();
+            PlayerControllerB p = Make<PlayerControllerB>("Player" + i);
             p.playerClientId = (ulong)i;
             p.actualClientId = i == 0 || (i == 1 && !asHost) ? (ulong)i : 0;
             PlayerControllerB.BuildModel(p.transform).Find("metarig").gameObject.AddComponent<CosmeticApplication>().parentType = ParentType.Player;
@@ -368,14 +369,12 @@ public class Host
         round.allPlayerScripts = players;
         round.localPlayerController = local;
 
-        RoundManager rm = Obj("RoundManager", null, typeof(RoundManager)).GetComponent<RoundManager>();
-        rm.currentLevel = level;
-        rm.scrapValueMultiplier = 0.4f;
-        Obj("GameNetworkManager", null, typeof(GameNetworkManager)).GetComponent<GameNetworkManager>().localPlayerController = local;
+        Make<RoundManager>("RoundManager").currentLevel = level;
+        Make<GameNetworkManager>("GameNetworkManager").localPlayerController = local;
 
         local.ConnectClientToPlayerObject();
         // The mod hooks the quick menu's Start (next frame) to spawn its in-game GUI.
-        Obj("QuickMenuManager", null, typeof(QuickMenuManager));
+        Make<QuickMenuManager>("QuickMenuManager");
         Frames(2);
         Print((asHost ? "hosting" : "joined") + " a game on " + Moon + " as player " + local.playerClientId + " (client " + nm.LocalClientId + ")");
     }
@@ -462,7 +461,6 @@ public class Host
         return tex;
     }
 
-    // ------------------------------------------------------------------ the other players
 
     private NetworkManager Network() => (inGame ? NetworkManager.Singleton : null) ?? throw Fail("not in a game");
 
@@ -524,7 +522,6 @@ public class Host
         }
     }
 
-    // ------------------------------------------------------------------ files
 
     private void Files()
     {
@@ -540,7 +537,6 @@ public class Host
         }
     }
 
-    // ------------------------------------------------------------------ helpers
 
     private void Print(string s) => printed.WriteLine(s);
 

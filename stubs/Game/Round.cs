@@ -85,6 +85,7 @@ public class RoundManager : NetworkBehaviour
         lastSpawned.Clear();
         for (int i = 0; i < count; i++)
         {
+            // The roll counts down through the weights to the item it lands on.
             int roll = random.Next(total);
             SpawnableItemWithRarity pick = pool.First(s => (roll -= s.rarity) < 0);
             GameObject spawned = Instantiate(pick.spawnableItem.spawnPrefab, transform);

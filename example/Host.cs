@@ -473,25 +473,21 @@ public class Host
         nm.ConnectRemoteClient(id);
     }
 
+    // Values are type:value; the writer is made with their exact size, as the plugin does.
     private void Receive(ulong sender, string name, IEnumerable<string> values)
     {
         NetworkManager nm = Network();
-        List<(string type, string value)> typed = values.Select(v => v.Split(':', 2)).Select(p => p.Length == 2 ? (p[0], p[1]) : throw Fail("values are int:1 ulong:2 bool:true string:\"...\"")).ToList();
-        int size = typed.Sum(v => v.type switch
-        {
-            "int" => FastBufferWriter.GetWriteSize(0),
-            "ulong" => FastBufferWriter.GetWriteSize(0ul),
-            "bool" => FastBufferWriter.GetWriteSize(false),
-            "string" => FastBufferWriter.GetWriteSize(v.value),
-            _ => throw Fail("unknown value type " + v.type),
-        });
+        List<string[]> typed = values.Select(v => v.Split(':', 2)).ToList();
+        int size = typed.Sum(v => v.Length < 2 ? 0 : v[0] == "int" ? 4 : v[0] == "ulong" ? 8 : v[0] == "bool" ? 1 : FastBufferWriter.GetWriteSize(v[1]));
         using FastBufferWriter w = new FastBufferWriter(size, Allocator.Temp);
-        foreach ((string type, string value) in typed)
+        foreach (string[] v in typed)
         {
-            if (type == "int") w.WriteValueSafe(int.Parse(value, Inv));
-            else if (type == "ulong") w.WriteValueSafe(ulong.Parse(value, Inv));
-            else if (type == "bool") w.WriteValueSafe(bool.Parse(value));
-            else w.WriteValueSafe(value);
+            if (v.Length < 2) throw Fail("values are int:1 ulong:2 bool:true string:\"...\"");
+            else if (v[0] == "int") w.WriteValueSafe(int.Parse(v[1], Inv));
+            else if (v[0] == "ulong") w.WriteValueSafe(ulong.Parse(v[1], Inv));
+            else if (v[0] == "bool") w.WriteValueSafe(bool.Parse(v[1]));
+            else if (v[0] == "string") w.WriteValueSafe(v[1]);
+            else throw Fail("unknown value type " + v[0]);
         }
         if (!nm.CustomMessagingManager.Deliver(name, sender, w.ToArray())) Print("no handler for " + name);
     }

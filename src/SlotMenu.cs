@@ -170,13 +170,10 @@ namespace CosmeticsMenuPlus
         /// </summary>
         private class RefreshOnEnable : MonoBehaviour
         {
-            private bool first = true;
-
             private void OnEnable()
             {
-                // The first OnEnable happens while Build is running, and Build refreshes itself.
-                // Only later reopenings rebuild here.
-                if (first) { first = false; return; }
+                // The screen is still closed while Build runs, so the first opening rebuilds too,
+                // in the mode picked before it opened (Refresh does nothing before the grid exists).
                 Refresh();
                 if (inGame) ApplySuitToPreview(LocalPlayer()?.currentSuitID ?? -1);
             }

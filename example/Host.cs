@@ -73,7 +73,7 @@ public class Host
         }
         Host host = new Host(folder, output ?? TextWriter.Null);
         Chainloader.Initialize(folder);
-        // Smaller than the layout's design size, so the menu has to fit itself to the screen.
+        // At the main menu's scale of 2 the layout is too big for this screen, so it has to fit itself.
         Engine.SetScreenSize(1280, 720);
         new GameObject("EventSystem").AddComponent<EventSystem>();
         // BepInEx loads the plugins before the main menu scene, so the mod's menu hook is in place.
@@ -87,15 +87,10 @@ public class Host
     public string Run(string line)
     {
         printed = new StringWriter();
-        try
+        foreach (Action step in new Action[] { () => Execute(line), () => Engine.RunFrame() })
         {
-            List<string> a = Regex.Matches(line, "(?:[^\\s\"]|\"(?:[^\"\\\\]|\\\\.)*\")+").Select(m => Unquote(m.Value)).ToList();
-            if (a.Count > 0 && !a[0].StartsWith("#")) Execute(a);
-            Engine.RunFrame();
-        }
-        catch (Exception e)
-        {
-            Print("error: " + e.Message);
+            try { step(); }
+            catch (Exception e) { Print("error: " + e.GetBaseException().Message); }
         }
         string text = printed.ToString();
         output.Write(text);
@@ -117,8 +112,11 @@ public class Host
         return t;
     }
 
-    private void Execute(List<string> a)
+    private void Execute(string line)
     {
+        // Words, or "quoted text" with backslash escapes; a line starting with # is a comment.
+        List<string> a = Regex.Matches(line, "(?:[^\\s\"]|\"(?:[^\"\\\\]|\\\\.)*\")+").Select(m => Unquote(m.Value)).ToList();
+        if (a.Count == 0 || a[0].StartsWith("#")) return;
         switch (a[0])
         {
             case "show": Show(a.Count > 1 ? Need<Transform>(a[1]) : Canvas() ?? throw Fail("no canvas yet"), 0); break;
@@ -209,28 +207,28 @@ public class Host
         "#" + string.Concat(new[] { c.r, c.g, c.b, c.a }.Take(c.a < 1f ? 4 : 3).Select(v => Mathf.RoundToInt(Mathf.Clamp01(v) * 255f).ToString("X2")));
 
 
-    private static Vector2 Centre(Transform t) => RectTransformUtility.WorldToScreenPoint(null, t.position);
-
-    private static PointerEventData Pointer(Vector2 at, PointerEventData.InputButton button = PointerEventData.InputButton.Left) =>
-        new PointerEventData(EventSystem.current) { button = button, position = at };
-
-    private void Click(Transform t, PointerEventData.InputButton button)
+    // What the event system would send to an object under the pointer, the pointer moved there first.
+    private static PointerEventData Pointer(Transform t, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
     {
-        Mouse mouse = Mouse.current;
-        Vector2 at = Centre(t);
-        mouse.SetPosition(at);
+        Vector2 at = RectTransformUtility.WorldToScreenPoint(null, t.position);
+        Mouse.current.SetPosition(at);
+        return new PointerEventData(EventSystem.current) { button = button, position = at };
+    }
+
+    private static void Click(Transform t, PointerEventData.InputButton button)
+    {
+        PointerEventData e = Pointer(t, button);
+        ButtonControl right = Mouse.current.rightButton;
         if (button == PointerEventData.InputButton.Right)
         {
-            // The right button goes down and comes up this frame, as a real right click does.
-            mouse.rightButton.SetPressed(true);
+            // Pressed, then released in the frame that clicks, as a real right click.
+            right.SetPressed(true);
             Engine.RunFrame();
-            mouse.rightButton.SetPressed(false);
+            right.SetPressed(false);
             Engine.RunFrame();
         }
-        // As the event system does: a left press selects what it hits (or nothing), then down, up, click.
-        if (button == PointerEventData.InputButton.Left)
-            EventSystem.current.SetSelectedGameObject(t.GetComponent<Selectable>() != null ? t.gameObject : null);
-        PointerEventData e = Pointer(at, button);
+        // A left press selects what it hits, or nothing (so an input field loses the focus).
+        else EventSystem.current.SetSelectedGameObject(t.GetComponent<Selectable>() != null ? t.gameObject : null);
         ExecuteEvents.Execute(t.gameObject, e, ExecuteEvents.pointerDownHandler);
         ExecuteEvents.Execute(t.gameObject, e, ExecuteEvents.pointerUpHandler);
         ExecuteEvents.Execute(t.gameObject, e, ExecuteEvents.pointerClickHandler);
@@ -254,37 +252,35 @@ public class Host
             p == "ctrl" ? k.ctrlKey : p == "shift" ? k.shiftKey
             : p.Length == 1 && p[0] >= 'a' && p[0] <= 'z' ? (ButtonControl)k[Enum.Parse<Key>(p.ToUpperInvariant())]
             : throw Fail("unknown key " + p + " (ctrl, shift and a letter)")).ToList();
-        foreach (ButtonControl c in keys) c.SetPressed(true);
+        keys.ForEach(c => c.SetPressed(true));
         Engine.RunFrame();
-        foreach (ButtonControl c in keys) c.SetPressed(false);
+        keys.ForEach(c => c.SetPressed(false));
         Engine.RunFrame();
     }
 
+    // Pressed over the object's centre, moved in five frames, released.
     private static void Drag(Transform t, float dx, float dy)
     {
-        Mouse mouse = Mouse.current;
-        Vector2 from = Centre(t), to = from + new Vector2(dx, dy);
-        mouse.SetPosition(from);
-        mouse.leftButton.SetPressed(true);
-        ExecuteEvents.Execute(t.gameObject, Pointer(from), ExecuteEvents.pointerDownHandler);
+        PointerEventData e = Pointer(t);
+        Vector2 from = e.position;
+        Mouse.current.leftButton.SetPressed(true);
+        ExecuteEvents.Execute(t.gameObject, e, ExecuteEvents.pointerDownHandler);
         Engine.RunFrame();
         for (int i = 1; i <= 5; i++)
         {
-            mouse.SetPosition(Vector2.Lerp(from, to, i / 5f));
+            Mouse.current.SetPosition(e.position = from + new Vector2(dx, dy) * (i / 5f));
             Engine.RunFrame();
         }
-        mouse.leftButton.SetPressed(false);
-        ExecuteEvents.Execute(t.gameObject, Pointer(to), ExecuteEvents.pointerUpHandler);
+        Mouse.current.leftButton.SetPressed(false);
+        ExecuteEvents.Execute(t.gameObject, e, ExecuteEvents.pointerUpHandler);
         Engine.RunFrame();
     }
 
     private static void Scroll(Transform t, float dy)
     {
-        Vector2 at = Centre(t);
-        Mouse.current.SetPosition(at);
-        Mouse.current.SetScroll(new Vector2(0f, dy));
-        PointerEventData e = Pointer(at);
+        PointerEventData e = Pointer(t);
         e.scrollDelta = new Vector2(0f, dy);
+        Mouse.current.SetScroll(e.scrollDelta);
         ExecuteEvents.Execute(t.gameObject, e, ExecuteEvents.scrollHandler);
         Engine.RunFrame();
     }

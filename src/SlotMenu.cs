@@ -825,9 +825,9 @@ namespace CosmeticsMenuPlus
                     bool on = CosmeticRegistry.IsEquipped(id);
                     outline.enabled = on;
                     Ui.SetIdleColor(cell, on ? Ui.AccentDim : Ui.Button);
-                    // The tint button shows only on worn, tintable items, because OpenTint edits
-                    // the worn item's tint.
-                    tint.gameObject.SetActive(on && entry.Tintable && !hiddenView);
+                    // The tint button shows only on worn items, because OpenTint edits the worn
+                    // item's tint; for one that can't be tinted it says why.
+                    tint.gameObject.SetActive(on && !hiddenView);
                     Ui.SetIdleColor(tint, Ui.Button);
 
                     bool tinted = !Tints.GetLocal(id).IsNone;

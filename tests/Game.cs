@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using CosmeticsMenuPlus.Example;
 using UnityEngine;
@@ -14,17 +15,47 @@ internal static class Game
 {
     private static Host host;
 
-    public static Host Host => host ??= Host.Start(Directory.CreateTempSubdirectory("cmp-tests-").FullName);
+    // What BepInEx's console showed while the plugins loaded.
+    public static string StartLog { get; private set; }
+
+    public static Host Host => host ??= Start();
+
+    private static Host Start()
+    {
+        string folder = Directory.CreateTempSubdirectory("cmp-tests-").FullName;
+        // Files a user left from an earlier session; the plugin reads them once, when the menu is
+        // first built: a line before the first header, a bare id, a tint, a neutral tint, junk.
+        string config = Path.Combine(folder, "BepInEx", "config");
+        Directory.CreateDirectory(config);
+        File.WriteAllLines(Path.Combine(config, "landelia.cosmeticsmenuplus.outfits.txt"), new[]
+        {
+            "item|stray_cap", "outfit|Seeded|", "item|hard_hat", "item|bow_tie|1|200|0.5|1.2", "item|red_cap|0|0|1|1", "item|junk|1",
+        });
+        File.WriteAllText(Path.Combine(config, "landelia.cosmeticsmenuplus.favorites.txt"), "steel_toe\n");
+        TextWriter console = Console.Out;
+        StringWriter log = new StringWriter();
+        Console.SetOut(log);
+        try { return Host.Start(folder); }
+        finally
+        {
+            Console.SetOut(console);
+            StartLog = log.ToString();
+        }
+    }
 
     public static string ConfigFile(string name) => Path.Combine(Host.GameFolder, "BepInEx", "config", name);
 
-    // The main menu with the browser freshly opened on the cosmetics side.
+    // The main menu with the browser freshly opened on the cosmetics side: Browse tab, All slot,
+    // no search, all packs.
     public static Host Menu()
     {
         Host h = Host;
         if (StartOfRound.Instance != null) h.Run("leave");
         if (h.Find("CosmeticsScreen")?.gameObject.activeSelf == true) h.Run("click ExitButton");
         h.Run("click ActivateButton");
+        h.Run("click Browse");
+        h.Run("click Rail_All");
+        for (int i = 0; i < 8 && !h.Find("PackFilter/Label").GetComponent<TMPro.TMP_Text>().text.StartsWith("All packs"); i++) h.Run("click NextPack");
         return h;
     }
 

@@ -202,6 +202,9 @@ public class CosmeticsTests
         Assert.Contains("knee_pad", Lines("hidden.txt"));
         Do("click Rail_LeftLeg");
         Assert.DoesNotContain("knee_pad", Cells());
+        Do("type Browser/Input knee");
+        Do("wait 0.2");
+        Assert.DoesNotContain("knee_pad", Cells());
         Do("click Rail_Hidden");
         Assert.Contains("knee_pad", Cells());
         // In the Hidden view a click un-hides.
@@ -356,10 +359,10 @@ public class CosmeticsTests
         int row = Row(Plugin.ActiveOutfit.Value);
         Do($"type {Rows}[{row}]/Cell[1]/Input Red|Blue");
         string[] lines = Lines("outfits.txt");
+        Do($"click {Rows}[{row}]/Cell[3]");
         Assert.Contains("outfit|Red/Blue|", lines);
         Assert.Equal(new[] { "outfit|Seeded|", "item|hard_hat|0|0|1|1", "item|bow_tie|1|200|0.5|1.2", "item|red_cap|0|0|1|1" },
             lines.SkipWhile(l => l != "outfit|Seeded|").Take(4));
-        Do($"click {Rows}[{row}]/Cell[3]");
     }
 
     [Fact]

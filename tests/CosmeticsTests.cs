@@ -16,20 +16,11 @@ public class CosmeticsTests
 {
     private const string Rows = "Browser/Outfits[1]/Scroll/Content/Outfit";
 
-    private static string Do(string command)
-    {
-        string printed = Game.Host.Run(command);
-        Assert.DoesNotContain("error:", printed);
-        return printed;
-    }
-
     // The ids of the cells the grid shows, in order.
     private static string[] Cells() => Game.Host.Find("Browser/Scroll/Content").Cast<Transform>()
         .Where(t => t.gameObject.activeSelf && t.name.StartsWith("Item_")).Select(t => t.name.Substring(5)).ToArray();
 
     private static string[] Visible(params string[] ids) => ids.Where(id => !Store.Hidden.Contains(id)).ToArray();
-
-    private static string Text(string path) => Game.Host.Find(path).GetComponent<TMP_Text>().text;
 
     private static string[] Lines(string name) => File.ReadAllLines(Game.ConfigFile("landelia.cosmeticsmenuplus." + name));
 
@@ -50,7 +41,7 @@ public class CosmeticsTests
 
     private static void OpenOutfits()
     {
-        if (!Game.Active("Browser/Outfits[1]")) Do("click Browser/Outfits");
+        if (!Game.Active("Browser/Outfits[1]")) Game.Do("click Browser/Outfits");
     }
 
     private static int Row(string name) => Store.Outfits.FindIndex(o => o.Name == name);
@@ -82,19 +73,19 @@ public class CosmeticsTests
 
         // In game, a spawn while the round's unlockables are missing throws half-way through
         // Build (at the preview's suit): the mod's own grid must come back whole.
-        Do("host");
+        Game.Do("host");
         StartOfRound round = StartOfRound.Instance;
         UnlockablesList suits = round.unlockablesList;
         round.unlockablesList = null;
         try { CosmeticRegistry.SpawnCosmeticGUI(false); }
         finally { round.unlockablesList = suits; }
-        Do("wait 0");
+        Game.Do("wait 0");
         Transform screen = CosmeticRegistry.cosmeticGUIGlobalScale.Find("CosmeticsScreen");
         foreach (string part in new[] { "CosmeticsHolder", "CosmeticsHolderBG", "Scrollbar", "EnableButton", "DisableCosmeticsText" })
             Assert.True(screen.Find(part).gameObject.activeSelf, part);
         Assert.Null(screen.Find("CosmeticsMenuPlus"));
         Assert.Null(screen.Find("PreviewPanel"));
-        Do("leave");
+        Game.Do("leave");
     }
 
     [Fact]
@@ -102,17 +93,17 @@ public class CosmeticsTests
     {
         string[] hats = { "blue_beanie", "glitter_crown", "hard_hat", "party_hat", "red_cap" };
         Game.Menu();
-        Do("click Rail_Head");
+        Game.Do("click Rail_Head");
         Assert.Equal(Visible(hats), Cells());
-        Do("click NextPack");
+        Game.Do("click NextPack");
         Assert.Equal(Visible("blue_beanie", "red_cap"), Cells());
-        Assert.Equal("basics  ·  " + Cells().Length, Text("PackFilter/Label"));
-        Do("click PrevPack");
+        Assert.Equal("basics  ·  " + Cells().Length, Game.Text("PackFilter/Label"));
+        Game.Do("click PrevPack");
         Assert.Matches(@"(?m)^LastSlot = Head$", File.ReadAllText(Game.ConfigFile(Plugin.GUID + ".cfg")));
         // The next time the menu is made, it opens on Head.
-        Do("host");
-        Do("leave");
-        Do("click ActivateButton");
+        Game.Do("host");
+        Game.Do("leave");
+        Game.Do("click ActivateButton");
         Assert.Equal(Visible(hats), Cells());
     }
 
@@ -120,37 +111,37 @@ public class CosmeticsTests
     public void Job04_SearchAfterTypingPausesByNamePackOrId()
     {
         Game.Menu();
-        Do("click Rail_Head");
+        Game.Do("click Rail_Head");
         string[] hats = Cells();
-        Do("type Browser/Input workwear");
+        Game.Do("type Browser/Input workwear");
         Assert.Equal(hats, Cells());
-        Do("wait 0.2");
+        Game.Do("wait 0.2");
         Assert.Equal(Visible("arm_brace", "hard_hat", "shin_guard", "steel_toe", "wrist_light"), Cells());
-        Do("type Browser/Input GREEN w");
-        Do("wait 0.2");
+        Game.Do("type Browser/Input GREEN w");
+        Game.Do("wait 0.2");
         Assert.Equal(Visible("green_watch"), Cells());
-        Do("type Browser/Input D_C");
-        Do("wait 0.2");
+        Game.Do("type Browser/Input D_C");
+        Game.Do("wait 0.2");
         Assert.Equal(Visible("red_cap"), Cells());
-        Do("type Browser/Input zzz");
-        Do("wait 0.2");
+        Game.Do("type Browser/Input zzz");
+        Game.Do("wait 0.2");
         Assert.Empty(Cells());
-        Assert.Equal("No cosmetics match \"zzz\".", Text("Browser/Scroll/Content/Label"));
+        Assert.Equal("No cosmetics match \"zzz\".", Game.Text("Browser/Scroll/Content/Label"));
     }
 
     [Fact]
     public void Job05_ClickWearsThenTakesOff()
     {
         Game.Menu();
-        if (CosmeticRegistry.IsEquipped("red_cap")) Do("click Item_red_cap");
-        int Heads() => int.TryParse(Text("Rail_Head/Label[1]"), out int n) ? n : 0;
+        if (CosmeticRegistry.IsEquipped("red_cap")) Game.Do("click Item_red_cap");
+        int Heads() => int.TryParse(Game.Text("Rail_Head/Label[1]"), out int n) ? n : 0;
         int before = Heads();
-        Do("click Item_red_cap");
+        Game.Do("click Item_red_cap");
         Assert.True(Outlined("red_cap"));
         Assert.Equal(before + 1, Heads());
         Assert.Contains("red_cap", ModFile());
         Assert.Contains("red_cap", Preview().spawnedCosmeticsIds);
-        Do("click Item_red_cap");
+        Game.Do("click Item_red_cap");
         Assert.False(Outlined("red_cap"));
         Assert.Equal(before, Heads());
         Assert.DoesNotContain("red_cap", ModFile());
@@ -161,34 +152,34 @@ public class CosmeticsTests
     public void Job06_CurrentListsWornThenTakenOffBySlot()
     {
         Game.Menu();
-        Do("click ClearAll");
-        Do("click Item_red_cap");
-        Do("click Item_tool_belt");
-        Do("click Item_tool_belt");
-        Do("click Wearing");
+        Game.Do("click ClearAll");
+        Game.Do("click Item_red_cap");
+        Game.Do("click Item_tool_belt");
+        Game.Do("click Item_tool_belt");
+        Game.Do("click Wearing");
         Assert.Equal("red_cap", Cells()[0]);
         Assert.Contains("tool_belt", Cells());
         Assert.True(Outlined("red_cap"));
         Assert.False(Outlined("tool_belt"));
-        Do("click Rail_Hip");
+        Game.Do("click Rail_Hip");
         Assert.Contains("tool_belt", Cells());
         Assert.All(Cells(), id => Assert.Equal(Slot.Hip, CosmeticCatalog.ById[id].Slot));
-        Do("click ClearAll");
+        Game.Do("click ClearAll");
     }
 
     [Fact]
     public void Job07_FavoritesStarListAndFile()
     {
         Game.Menu();
-        if (Store.Favorites.Contains("orange_vest")) Do("click Item_orange_vest/Fav");
-        Do("click Item_orange_vest/Fav");
+        if (Store.Favorites.Contains("orange_vest")) Game.Do("click Item_orange_vest/Fav");
+        Game.Do("click Item_orange_vest/Fav");
         Assert.Equal(Ui.Accent, Game.Host.Find("Item_orange_vest/Fav/Label").GetComponent<TMP_Text>().color);
         Assert.Contains("orange_vest", Lines("favorites.txt"));
-        Do("click Rail_Favorites");
+        Game.Do("click Rail_Favorites");
         Assert.Contains("orange_vest", Cells());
         // Kept in the file from the last session.
         Assert.Contains("steel_toe", Cells());
-        Do("click Item_orange_vest/Fav");
+        Game.Do("click Item_orange_vest/Fav");
         Assert.DoesNotContain("orange_vest", Cells());
         Assert.DoesNotContain("orange_vest", Lines("favorites.txt"));
     }
@@ -197,21 +188,21 @@ public class CosmeticsTests
     public void Job08_HideAndUnhide()
     {
         Game.Menu();
-        Do("rightclick Item_knee_pad");
+        Game.Do("rightclick Item_knee_pad");
         Assert.DoesNotContain("knee_pad", Cells());
         Assert.Contains("knee_pad", Lines("hidden.txt"));
-        Do("click Rail_LeftLeg");
+        Game.Do("click Rail_LeftLeg");
         Assert.DoesNotContain("knee_pad", Cells());
-        Do("type Browser/Input knee");
-        Do("wait 0.2");
+        Game.Do("type Browser/Input knee");
+        Game.Do("wait 0.2");
         Assert.DoesNotContain("knee_pad", Cells());
-        Do("click Rail_Hidden");
+        Game.Do("click Rail_Hidden");
         Assert.Contains("knee_pad", Cells());
         // In the Hidden view a click un-hides.
-        Do("click Item_knee_pad");
+        Game.Do("click Item_knee_pad");
         Assert.DoesNotContain("knee_pad", Lines("hidden.txt"));
         Assert.Equal(Store.Hidden.Count > 0, Game.Active("Rail_Hidden"));
-        Do("click Rail_LeftLeg");
+        Game.Do("click Rail_LeftLeg");
         Assert.Contains("knee_pad", Cells());
     }
 
@@ -219,66 +210,66 @@ public class CosmeticsTests
     public void Job09_ClearAllTakesEverythingOffAndLetsTheOutfitGo()
     {
         Game.Menu();
-        Do("click ClearAll");
-        Do("click Item_orange_vest");
-        Do("click Item_tool_belt");
+        Game.Do("click ClearAll");
+        Game.Do("click Item_orange_vest");
+        Game.Do("click Item_tool_belt");
         OpenOutfits();
-        Do("click SaveCurrent");
+        Game.Do("click SaveCurrent");
         string name = Plugin.ActiveOutfit.Value;
-        Assert.Equal("Outfit: " + name, Text("Browser/Outfits/Label"));
-        Do("click ClearAll");
+        Assert.Equal("Outfit: " + name, Game.Text("Browser/Outfits/Label"));
+        Game.Do("click ClearAll");
         Assert.Empty(Worn());
         Assert.Empty(ModFile());
         Assert.Empty(Preview().spawnedCosmeticsIds);
         Assert.Contains("ActiveOutfit = ", File.ReadAllLines(Game.ConfigFile(Plugin.GUID + ".cfg")));
-        Assert.Equal("Outfits", Text("Browser/Outfits/Label"));
+        Assert.Equal("Outfits", Game.Text("Browser/Outfits/Label"));
         // The outfit keeps what it had.
         Assert.Equal(new[] { "orange_vest", "tool_belt" }, OutfitItems(name));
         // Undo puts it back on, active again.
-        Do("click Undo");
+        Game.Do("click Undo");
         Assert.Equal(new[] { "orange_vest", "tool_belt" }, Worn());
         Assert.Equal(name, Plugin.ActiveOutfit.Value);
-        Do("click ClearAll");
+        Game.Do("click ClearAll");
     }
 
     [Fact]
     public void Job10_UndoRedoButtonsAndKeysButNotWhileTyping()
     {
         Game.Menu();
-        Do("click ClearAll");
-        if (Store.Favorites.Contains("red_cap")) Do("click Item_red_cap/Fav");
+        Game.Do("click ClearAll");
+        if (Store.Favorites.Contains("red_cap")) Game.Do("click Item_red_cap/Fav");
         bool Dot() => Game.Host.Find("Item_red_cap/TintDot").GetComponent<Image>().enabled;
-        Do("click Item_red_cap");
-        Do("click Item_red_cap/Tint");
-        Do("click Controls/Preset[3]");
-        Do("click Done");
-        Do("click Item_red_cap/Fav");
-        Do("rightclick Item_blue_beanie");
+        Game.Do("click Item_red_cap");
+        Game.Do("click Item_red_cap/Tint");
+        Game.Do("click Controls/Preset[3]");
+        Game.Do("click Done");
+        Game.Do("click Item_red_cap/Fav");
+        Game.Do("rightclick Item_blue_beanie");
         Assert.True(Dot());
 
-        Do("click Undo");
+        Game.Do("click Undo");
         Assert.Contains("blue_beanie", Cells());
-        Do("key ctrl+z");
+        Game.Do("key ctrl+z");
         Assert.DoesNotContain("red_cap", Lines("favorites.txt"));
-        Do("key ctrl+z");
+        Game.Do("key ctrl+z");
         Assert.False(Dot());
         Assert.DoesNotContain(Lines("tints.txt"), l => l.StartsWith("red_cap|"));
-        Do("key ctrl+z");
+        Game.Do("key ctrl+z");
         Assert.Empty(Worn());
 
-        Do("type Browser/Input x");
-        Do("key ctrl+y");
+        Game.Do("type Browser/Input x");
+        Game.Do("key ctrl+y");
         Assert.Empty(Worn());
-        Do("click Rail_All");
-        Do("key ctrl+y");
+        Game.Do("click Rail_All");
+        Game.Do("key ctrl+y");
         Assert.Equal(new[] { "red_cap" }, Worn());
-        Do("key ctrl+shift+z");
+        Game.Do("key ctrl+shift+z");
         Assert.True(Dot());
         Assert.Contains(Lines("tints.txt"), l => l.StartsWith("red_cap|0|120|"));
-        Do("click Redo");
+        Game.Do("click Redo");
         Assert.Contains("red_cap", Lines("favorites.txt"));
 
-        for (int i = 0; i < 3; i++) Do("click Undo");
+        for (int i = 0; i < 3; i++) Game.Do("click Undo");
         Assert.Empty(Worn());
         Assert.DoesNotContain("red_cap", Store.Favorites);
         Assert.False(Dot());
@@ -288,20 +279,20 @@ public class CosmeticsTests
     public void Job11_OutfitsSaveFollowWearAndDelete()
     {
         Game.Menu();
-        Do("click ClearAll");
-        Do("click Item_red_cap");
-        Do("click Item_orange_vest");
+        Game.Do("click ClearAll");
+        Game.Do("click Item_red_cap");
+        Game.Do("click Item_orange_vest");
         OpenOutfits();
-        Do("click SaveCurrent");
+        Game.Do("click SaveCurrent");
         string name = Plugin.ActiveOutfit.Value;
         Assert.Equal(new[] { "red_cap", "orange_vest" }, OutfitItems(name));
         // The active outfit follows later changes.
-        Do("click Item_tool_belt");
+        Game.Do("click Item_tool_belt");
         Assert.Equal(new[] { "red_cap", "orange_vest", "tool_belt" }, OutfitItems(name));
 
         // Wearing the outfit from the last session puts its items and its tint on the preview.
         OpenOutfits();
-        Do($"click {Rows}[{Row("Seeded")}]/Cell[0]");
+        Game.Do($"click {Rows}[{Row("Seeded")}]/Cell[0]");
         Assert.Equal("Seeded", Plugin.ActiveOutfit.Value);
         Assert.Equal(new[] { "hard_hat", "bow_tie", "red_cap" }, Worn());
         CosmeticInstance bow = Preview().spawnedCosmetics.Single(c => c.cosmeticId == "bow_tie");
@@ -310,14 +301,14 @@ public class CosmeticsTests
         Assert.Equal(0.5f, sat, 2);
 
         OpenOutfits();
-        Do($"click {Rows}[{Row(name)}]/Cell[0]");
+        Game.Do($"click {Rows}[{Row(name)}]/Cell[0]");
         Assert.Equal(new[] { "red_cap", "orange_vest", "tool_belt" }, Worn());
-        Assert.Equal("Outfit: " + name, Text("Browser/Outfits/Label"));
+        Assert.Equal("Outfit: " + name, Game.Text("Browser/Outfits/Label"));
         OpenOutfits();
-        Do($"click {Rows}[{Row(name)}]/Cell[3]");
+        Game.Do($"click {Rows}[{Row(name)}]/Cell[3]");
         Assert.DoesNotContain("outfit|" + name + "|", Lines("outfits.txt"));
         Assert.Equal("", Plugin.ActiveOutfit.Value);
-        Do("click ClearAll");
+        Game.Do("click ClearAll");
     }
 
     [Fact]
@@ -355,11 +346,11 @@ public class CosmeticsTests
 
         // A name with '|' is saved with '/', so its header still reads as name and suit.
         OpenOutfits();
-        Do("click SaveCurrent");
+        Game.Do("click SaveCurrent");
         int row = Row(Plugin.ActiveOutfit.Value);
-        Do($"type {Rows}[{row}]/Cell[1]/Input Red|Blue");
+        Game.Do($"type {Rows}[{row}]/Cell[1]/Input Red|Blue");
         string[] lines = Lines("outfits.txt");
-        Do($"click {Rows}[{row}]/Cell[3]");
+        Game.Do($"click {Rows}[{row}]/Cell[3]");
         Assert.Contains("outfit|Red/Blue|", lines);
         Assert.Equal(new[] { "outfit|Seeded|", "item|hard_hat|0|0|1|1", "item|bow_tie|1|200|0.5|1.2", "item|red_cap|0|0|1|1" },
             lines.SkipWhile(l => l != "outfit|Seeded|").Take(4));
@@ -369,16 +360,16 @@ public class CosmeticsTests
     public void History_KeepsSixtyStepsAndANewChangeClearsRedo()
     {
         Game.Menu();
-        for (int i = 0; i < 62; i++) Do("click Item_knee_pad/Fav");
-        for (int i = 0; i < 59; i++) Do("click Undo");
+        for (int i = 0; i < 62; i++) Game.Do("click Item_knee_pad/Fav");
+        for (int i = 0; i < 59; i++) Game.Do("click Undo");
         Assert.True(Enabled("Browser/Undo"));
-        Do("click Undo");
+        Game.Do("click Undo");
         Assert.False(Enabled("Browser/Undo"));
         Assert.True(Enabled("Browser/Redo"));
-        Do("click Item_knee_pad/Fav");
+        Game.Do("click Item_knee_pad/Fav");
         Assert.False(Enabled("Browser/Redo"));
         // 62 toggles, 60 undone, one more: one more click puts the star back as it was.
-        Do("click Item_knee_pad/Fav");
+        Game.Do("click Item_knee_pad/Fav");
     }
 
     [Fact]
@@ -386,20 +377,20 @@ public class CosmeticsTests
     {
         Game.Menu();
         OpenOutfits();
-        for (int i = 0; i < 3; i++) Do("click SaveCurrent");
+        for (int i = 0; i < 3; i++) Game.Do("click SaveCurrent");
         int n = Store.Outfits.Count - 3;
         Assert.Equal(3, Store.Outfits.Skip(n).Select(o => o.Name).Distinct().Count());
         string[] Names() => Store.Outfits.Skip(n).Select(o => o.Name).ToArray();
-        Do($"type {Rows}[{n + 1}]/Cell[1]/Input Work");
-        Do($"type {Rows}[{n + 2}]/Cell[1]/Input \" Work \"");
-        Do($"type {Rows}[{n}]/Cell[1]/Input Work");
+        Game.Do($"type {Rows}[{n + 1}]/Cell[1]/Input Work");
+        Game.Do($"type {Rows}[{n + 2}]/Cell[1]/Input \" Work \"");
+        Game.Do($"type {Rows}[{n}]/Cell[1]/Input Work");
         Assert.Equal(new[] { "Work (3)", "Work", "Work (2)" }, Names());
         // Keeping its own name adds nothing; a blank name keeps the old one.
-        Do($"type {Rows}[{n + 1}]/Cell[1]/Input Work");
-        Do($"type {Rows}[{n + 2}]/Cell[1]/Input \" \"");
+        Game.Do($"type {Rows}[{n + 1}]/Cell[1]/Input Work");
+        Game.Do($"type {Rows}[{n + 2}]/Cell[1]/Input \" \"");
         Assert.Equal(new[] { "Work (3)", "Work", "Work (2)" }, Names());
         Assert.Contains("outfit|Work (2)|", Lines("outfits.txt"));
-        for (int i = 0; i < 3; i++) Do($"click {Rows}[{n}]/Cell[3]");
+        for (int i = 0; i < 3; i++) Game.Do($"click {Rows}[{n}]/Cell[3]");
     }
 
     [Fact]
@@ -407,22 +398,22 @@ public class CosmeticsTests
     {
         Game.Menu();
         // Right arm has basics and workwear; party has nothing there.
-        Do("click Rail_RightArm");
+        Game.Do("click Rail_RightArm");
         foreach (string pack in new[] { "basics", "workwear", "All packs" })
         {
-            Do("click NextPack");
-            Assert.StartsWith(pack + "  · ", Text("PackFilter/Label"));
+            Game.Do("click NextPack");
+            Assert.StartsWith(pack + "  · ", Game.Text("PackFilter/Label"));
         }
         foreach (string pack in new[] { "workwear", "basics", "All packs" })
         {
-            Do("click PrevPack");
-            Assert.StartsWith(pack + "  · ", Text("PackFilter/Label"));
+            Game.Do("click PrevPack");
+            Assert.StartsWith(pack + "  · ", Game.Text("PackFilter/Label"));
         }
         // With nothing in any pack the cycle stays on All packs.
-        Do("type Browser/Input zzz");
-        Do("wait 0.2");
-        Do("click NextPack");
-        Assert.Equal("All packs  ·  0", Text("PackFilter/Label"));
+        Game.Do("type Browser/Input zzz");
+        Game.Do("wait 0.2");
+        Game.Do("click NextPack");
+        Assert.Equal("All packs  ·  0", Game.Text("PackFilter/Label"));
     }
 
     [Fact]

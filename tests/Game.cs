@@ -55,9 +55,24 @@ internal static class Game
         h.Run("click ActivateButton");
         h.Run("click Browse");
         h.Run("click Rail_All");
-        for (int i = 0; i < 8 && !h.Find("PackFilter/Label").GetComponent<TMPro.TMP_Text>().text.StartsWith("All packs"); i++) h.Run("click NextPack");
+        for (int i = 0; i < 8 && !Text("PackFilter/Label").StartsWith("All packs"); i++) h.Run("click NextPack");
         return h;
     }
 
     public static bool Active(string path) => Host.Find(path) is Transform t && t.gameObject.activeInHierarchy;
+
+    // Runs host commands, failing on any the host refused (a hidden or missing object).
+    public static string Do(params string[] lines)
+    {
+        string all = "";
+        foreach (string line in lines)
+        {
+            string printed = Host.Run(line);
+            Assert.DoesNotContain("error:", printed);
+            all += printed;
+        }
+        return all;
+    }
+
+    public static string Text(string path) => Host.Find(path).GetComponent<TMPro.TMP_Text>().text;
 }

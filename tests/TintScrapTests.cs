@@ -5,7 +5,6 @@ using System.Linq;
 using CosmeticsMenuPlus.Example;
 using HarmonyLib;
 using MoreCompany.Cosmetics;
-using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -20,21 +19,6 @@ public class TintScrapTests
     private const string Disabled = "landelia.cosmeticsmenuplus.scrap-disabled.txt";
     private const string TintsFile = "landelia.cosmeticsmenuplus.tints.txt";
 
-    // Runs host commands, failing on any the host refused (a hidden or missing object).
-    private static string Run(params string[] lines)
-    {
-        string all = "";
-        foreach (string line in lines)
-        {
-            string o = Game.Host.Run(line);
-            Assert.DoesNotContain("error:", o);
-            all += o;
-        }
-        return all;
-    }
-
-    private static string Text(string path) => Game.Host.Find(path).GetComponent<TMP_Text>().text;
-
     private static string[] Lines(string file) => File.Exists(Game.ConfigFile(file)) ? File.ReadAllLines(Game.ConfigFile(file)) : new string[0];
 
     // The browser as Game.Menu leaves it (Browse, All, all packs), opened in a hosted game; the
@@ -42,20 +26,20 @@ public class TintScrapTests
     private static void InGame()
     {
         Game.Menu();
-        Run("host", "quickmenu open", "click ActivateButton");
+        Game.Do("host", "quickmenu open", "click ActivateButton");
     }
 
     private static void Wear(string id, bool on)
     {
-        if (CosmeticRegistry.IsEquipped(id) != on) Run("click Item_" + id);
+        if (CosmeticRegistry.IsEquipped(id) != on) Game.Do("click Item_" + id);
     }
 
     // A hosted game with the scrap library open on all scrap of all sources.
     private static void ScrapMode()
     {
         Game.Menu();
-        Run("host", "quickmenu open", "click ScrapButton", "click ScrapRail_All");
-        for (int i = 0; i < 5 && !Text("PackFilter/Label").StartsWith("All sources"); i++) Run("click NextPack");
+        Game.Do("host", "quickmenu open", "click ScrapButton", "click ScrapRail_All");
+        for (int i = 0; i < 5 && !Game.Text("PackFilter/Label").StartsWith("All sources"); i++) Game.Do("click NextPack");
     }
 
     private static string Cells() => string.Join(",", Game.Host.Find("Content").Cast<Transform>().Select(t => t.name));
@@ -70,27 +54,27 @@ public class TintScrapTests
         Game.Menu();
         Wear("red_cap", true);
         // Hue shift 120 turns the red cap (#C8281E) green.
-        Run("click Item_red_cap/Tint", "click Reset", "click Preset[3]", "wait 0.3");
-        Assert.Contains("#1EC828", Run("show head/red_cap(Clone)"));
+        Game.Do("click Item_red_cap/Tint", "click Reset", "click Preset[3]", "wait 0.3");
+        Assert.Contains("#1EC828", Game.Do("show head/red_cap(Clone)"));
         Assert.Contains("red_cap|0|120|1|1", Lines(TintsFile));
-        Run("click ModeTint", "wait 0.3");
-        Assert.Contains("#00C800", Run("show head/red_cap(Clone)"));
+        Game.Do("click ModeTint", "wait 0.3");
+        Assert.Contains("#00C800", Game.Do("show head/red_cap(Clone)"));
         Assert.Contains("red_cap|1|120|1|1", Lines(TintsFile));
-        Run("click Done");
+        Game.Do("click Done");
         Assert.True(Game.Host.Find("Item_red_cap/TintDot").GetComponent<Image>().enabled);
 
-        Run("click Item_red_cap/Tint", "click Reset", "click Done");
-        Assert.Contains("#C8281E", Run("show head/red_cap(Clone)"));
+        Game.Do("click Item_red_cap/Tint", "click Reset", "click Done");
+        Assert.Contains("#C8281E", Game.Do("show head/red_cap(Clone)"));
         Assert.DoesNotContain(Lines(TintsFile), l => l.StartsWith("red_cap|"));
         Assert.False(Game.Host.Find("Item_red_cap/TintDot").GetComponent<Image>().enabled);
         Wear("red_cap", false);
 
         // A cosmetic made of particles opens the editor with the note instead of the controls.
         Wear("sparkle_aura", true);
-        Run("click Item_sparkle_aura/Tint");
-        Assert.Contains("can't be tinted", Text("TintEditor/Label[1]"));
+        Game.Do("click Item_sparkle_aura/Tint");
+        Assert.Contains("can't be tinted", Game.Text("TintEditor/Label[1]"));
         Assert.False(Game.Active("TintEditor/Controls"));
-        Run("click Done");
+        Game.Do("click Done");
         Wear("sparkle_aura", false);
     }
 
@@ -99,49 +83,49 @@ public class TintScrapTests
     {
         InGame();
         Wear("red_cap", true);
-        Run("click Item_red_cap/Tint", "click Reset", "click Preset[3]", "click Done");
+        Game.Do("click Item_red_cap/Tint", "click Reset", "click Preset[3]", "click Done");
         // Your own player wears your colour.
-        Assert.Contains("#1EC828", Run("show /Player0"));
+        Assert.Contains("#1EC828", Game.Do("show /Player0"));
 
-        Run("connect 2", "connect 3", "sent");
+        Game.Do("connect 2", "connect 3", "sent");
         // Client 3's plugin speaks up and gets the colours of those already here (the host's).
-        Run("receive 3 CMP_SV_Tints int:3 string:\"\" bool:true");
-        Assert.Contains("CMP_CL_Tints -> 3: int:0 string:\"red_cap|0|120|1|1", Run("sent"));
-        Run("receive 2 MC_SV_SyncCosmetics int:2 string:hard_hat bool:true",
+        Game.Do("receive 3 CMP_SV_Tints int:3 string:\"\" bool:true");
+        Assert.Contains("CMP_CL_Tints -> 3: int:0 string:\"red_cap|0|120|1|1", Game.Do("sent"));
+        Game.Do("receive 2 MC_SV_SyncCosmetics int:2 string:hard_hat bool:true",
             "receive 2 CMP_SV_Tints int:2 string:hard_hat|1|200|1|1 bool:false");
-        Assert.Contains("CMP_CL_Tints -> 3: int:2 string:\"hard_hat|1|200|1|1\"", Run("sent"));
-        Assert.Contains("#00A0F0", Run("show /Player2"));
+        Assert.Contains("CMP_CL_Tints -> 3: int:2 string:\"hard_hat|1|200|1|1\"", Game.Do("sent"));
+        Assert.Contains("#00A0F0", Game.Do("show /Player2"));
 
-        Run("click Item_red_cap/Tint", "click Reset", "click Done", "click Item_red_cap", "leave");
+        Game.Do("click Item_red_cap/Tint", "click Reset", "click Done", "click Item_red_cap", "leave");
     }
 
     [Fact]
     public void SuitCellDressesThePlayerAndThePreviewAndTheActiveOutfit()
     {
         InGame();
-        Run("click Outfits", "click SaveCurrent", "click ChangeSuit", "click Suit_2");
+        Game.Do("click Outfits", "click SaveCurrent", "click ChangeSuit", "click Suit_2");
         Assert.Equal(2, StartOfRound.Instance.localPlayerController.currentSuitID);
-        Assert.Contains("LOD1 material Hazard suit", Run("show ObjectHolder"));
-        Assert.Contains("LOD1 material Hazard suit", Run("show /Player0"));
+        Assert.Contains("LOD1 material Hazard suit", Game.Do("show ObjectHolder"));
+        Assert.Contains("LOD1 material Hazard suit", Game.Do("show /Player0"));
         string active = Plugin.ActiveOutfit.Value;
         Assert.Contains("outfit|" + active + "|Hazard suit", Lines("landelia.cosmeticsmenuplus.outfits.txt"));
 
         int row = Store.Outfits.FindIndex(o => o.Name == active);
-        Run("click Outfits", "click Browser/Outfits[1]/Scroll/Content/Outfit[" + row + "]/Cell[3]", "leave");
+        Game.Do("click Outfits", "click Browser/Outfits[1]/Scroll/Content/Outfit[" + row + "]/Cell[3]", "leave");
     }
 
     [Fact]
     public void DragSpinsAndScrollZoomsThePreviewAndResetViewPutsItBack()
     {
         Game.Menu();
-        Run("click ResetView");
+        Game.Do("click ResetView");
         Transform spin = Game.Host.Find("ScavengerModel/metarig/spine"), holder = Game.Host.Find("ObjectHolder");
         float turned = spin.localRotation.eulerAngles.y, scale = holder.localScale.x;
-        Run("drag PreviewPanel 100 0");
+        Game.Do("drag PreviewPanel 100 0");
         Assert.NotEqual(turned, spin.localRotation.eulerAngles.y, 1);
-        Run("scroll PreviewPanel 1");
+        Game.Do("scroll PreviewPanel 1");
         Assert.True(holder.localScale.x > scale * 1.05f);
-        Run("click ResetView");
+        Game.Do("click ResetView");
         Assert.Equal(turned, spin.localRotation.eulerAngles.y, 1);
         Assert.Equal(scale, holder.localScale.x, 3);
     }
@@ -151,34 +135,34 @@ public class TintScrapTests
     {
         ScrapMode();
         Assert.True(Game.Active("ScrapRail_All") && Game.Active("ScrapBar") && !Game.Active("Rail_All"));
-        Run("click AllOn", "click \"Scrap_Toy cube\"", "wait 1");
+        Game.Do("click AllOn", "click \"Scrap_Toy cube\"", "wait 1");
         Assert.Equal(new[] { "Toy cube" }, Lines(Disabled));
-        Assert.Equal("1 off", Text("ScrapRail_All/Label[1]"));
-        Assert.Equal("Off  1", Text("Wearing/Label"));
-        Assert.Equal("Toy cube   $10-18   0 lb", Text("CosmeticsScreen/Label"));
-        Assert.Contains("material Toy cube", Run("show ScrapHolder"));
+        Assert.Equal("1 off", Game.Text("ScrapRail_All/Label[1]"));
+        Assert.Equal("Off  1", Game.Text("Wearing/Label"));
+        Assert.Equal("Toy cube   $10-18   0 lb", Game.Text("CosmeticsScreen/Label"));
+        Assert.Contains("material Toy cube", Game.Do("show ScrapHolder"));
         // The pictures are taken once into the cache and shown on the cells.
         string cache = Path.Combine(Game.Host.GameFolder, "BepInEx", "cache", "CosmeticsMenuPlus", "scrap-v2");
         Assert.Single(Directory.GetFiles(cache, "Toy cube_*.png"));
         Assert.Equal(128, Game.Host.Find("Scrap_Toy cube/Icon").GetComponent<RawImage>().texture.width);
 
-        Run("click \"Scrap_Toy cube\"");
+        Game.Do("click \"Scrap_Toy cube\"");
         Assert.Empty(Lines(Disabled));
-        Run("leave");
+        Game.Do("leave");
     }
 
     [Fact]
     public void SwitchedOffItemNeverSpawns()
     {
         ScrapMode();
-        Run("click AllOn", "land");
+        Game.Do("click AllOn", "land");
         Assert.Contains("Toy cube", Spawned());
         int[] rarities = Rarities();
-        Run("click \"Scrap_Toy cube\"", "land");
+        Game.Do("click \"Scrap_Toy cube\"", "land");
         Assert.NotEmpty(Spawned());
         Assert.DoesNotContain("Toy cube", Spawned());
         Assert.Equal(rarities, Rarities());
-        Run("click \"Scrap_Toy cube\"", "leave");
+        Game.Do("click \"Scrap_Toy cube\"", "leave");
     }
 
     [Fact]
@@ -191,19 +175,19 @@ public class TintScrapTests
         }
         Game.Menu();
         Corners(false);
-        Run("click ExitButton");
+        Game.Do("click ExitButton");
         Corners(true);
-        Run("host");
+        Game.Do("host");
         Corners(false);
-        Run("quickmenu open");
+        Game.Do("quickmenu open");
         Corners(true);
-        Run("click ActivateButton");
+        Game.Do("click ActivateButton");
         Corners(false);
-        Run("click ExitButton");
+        Game.Do("click ExitButton");
         Corners(true);
-        Run("quickmenu close");
+        Game.Do("quickmenu close");
         Corners(false);
-        Run("leave");
+        Game.Do("leave");
     }
 
     private static int zeroed;
@@ -218,7 +202,7 @@ public class TintScrapTests
     public void SpawnFilterFallsBackWhenAllIsOffAndRestoresRaritiesAfterAThrow()
     {
         Game.Menu();
-        Run("host");
+        Game.Do("host");
         List<string> saved = ScrapCatalog.Disabled.ToList();
         int[] rarities = Rarities();
         // Everything on the moon off: the normal scrap spawns and a warning is logged.
@@ -226,7 +210,7 @@ public class TintScrapTests
         var log = new StringWriter();
         TextWriter console = Console.Out;
         Console.SetOut(log);
-        try { Run("land"); }
+        try { Game.Do("land"); }
         finally { Console.SetOut(console); }
         Assert.NotEmpty(Spawned());
         Assert.Contains("[Warning:CosmeticsMenuPlus] Every scrap item on this moon is switched off", log.ToString());
@@ -243,27 +227,27 @@ public class TintScrapTests
         Assert.Equal(rarities, Rarities());
         Assert.DoesNotContain(0, rarities);
         ScrapCatalog.SetDisabled(saved);
-        Run("leave");
+        Game.Do("leave");
     }
 
     [Fact]
     public void TintSyncIgnoresAClaimForAnotherPlayerAndClearsAPlayerWhoLeaves()
     {
         Game.Menu();
-        Run("host", "connect 2", "connect 3",
+        Game.Do("host", "connect 2", "connect 3",
             "receive 3 CMP_SV_Tints int:3 string:\"\" bool:true",
             "receive 2 MC_SV_SyncCosmetics int:2 string:hard_hat bool:true", "sent",
             // Client 3 speaks for player 2: ignored, nothing recoloured or relayed.
             "receive 3 CMP_SV_Tints int:2 string:hard_hat|1|200|1|1 bool:false");
-        Assert.Contains("material hard_hat #F0C814", Run("show /Player2"));
-        Assert.DoesNotContain("CMP_CL_Tints", Run("sent"));
+        Assert.Contains("material hard_hat #F0C814", Game.Do("show /Player2"));
+        Assert.DoesNotContain("CMP_CL_Tints", Game.Do("sent"));
 
-        Run("receive 2 CMP_SV_Tints int:2 string:hard_hat|1|200|1|1 bool:false", "sent");
-        Assert.Contains("#00A0F0", Run("show /Player2"));
-        Run("disconnect 2");
-        Assert.Contains("material hard_hat #F0C814", Run("show /Player2"));
-        Assert.Contains("CMP_CL_Tints -> 3: int:2 string:\"\"", Run("sent"));
-        Run("leave");
+        Game.Do("receive 2 CMP_SV_Tints int:2 string:hard_hat|1|200|1|1 bool:false", "sent");
+        Assert.Contains("#00A0F0", Game.Do("show /Player2"));
+        Game.Do("disconnect 2");
+        Assert.Contains("material hard_hat #F0C814", Game.Do("show /Player2"));
+        Assert.Contains("CMP_CL_Tints -> 3: int:2 string:\"\"", Game.Do("sent"));
+        Game.Do("leave");
     }
 
     private static Item Edge(string name, int value, float pounds)
@@ -286,11 +270,11 @@ public class TintScrapTests
         try
         {
             ScrapMode();
-            Run("click ScrapRail_Valuable");
+            Game.Do("click ScrapRail_Valuable");
             Assert.Equal("Scrap_Cash register,Scrap_Edge in,Scrap_Golden idol", Cells());
-            Run("click ScrapRail_Heavy");
+            Game.Do("click ScrapRail_Heavy");
             Assert.Equal("Scrap_Cash register,Scrap_Edge in,Scrap_Moon rock", Cells());
-            Run("click ScrapRail_All", "leave");
+            Game.Do("click ScrapRail_All", "leave");
         }
         finally
         {

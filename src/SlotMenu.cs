@@ -479,7 +479,7 @@ namespace CosmeticsMenuPlus
             // Only x and y move. The holder's z is kept.
             holder.localPosition = new Vector3(PreviewPos.x, 0f, hp.z);
 
-            Ui.MakeButton(root, "ResetView", new Vector2(PreviewPos.x + 95f, -228f), new Vector2(100f, 30f), "Reset view", () => preview?.ResetView(), 12f);
+            Ui.MakeButton(root, "ResetView", new Vector2(PreviewPos.x + 95f, -228f), new Vector2(100f, 30f), "Reset view", () => (scrapMode ? scrapPreview : preview)?.ResetView(), 12f);
             suitButton = Ui.MakeButton(root, "ChangeSuit", new Vector2(PreviewPos.x - 23f, -228f), new Vector2(120f, 30f), "Change suit", ToggleSuitPicker, 12f);
             suitButton.gameObject.SetActive(inGame);
 
@@ -768,7 +768,8 @@ namespace CosmeticsMenuPlus
                 switch (s)
                 {
                     case Slot.All: count = worn.Count; break;
-                    case Slot.Favorites: count = Store.Favorites.Count; break;
+                    // Scrap stars share the favorites file, so only catalog cosmetics are counted.
+                    case Slot.Favorites: count = Store.Favorites.Count(CosmeticCatalog.ById.ContainsKey); break;
                         // Only shown while something is hidden.
                     case Slot.Hidden: count = Store.Hidden.Count; pair.Value.row.gameObject.SetActive(count > 0); break;
                     // Worn ids that are not in the catalog are left out of every slot count.
@@ -825,9 +826,9 @@ namespace CosmeticsMenuPlus
                     bool on = CosmeticRegistry.IsEquipped(id);
                     outline.enabled = on;
                     Ui.SetIdleColor(cell, on ? Ui.AccentDim : Ui.Button);
-                    // The tint button shows only on worn items, because OpenTint edits the worn
-                    // item's tint; for one that can't be tinted it says why.
-                    tint.gameObject.SetActive(on && !hiddenView);
+                    // The tint button shows only on worn, tintable items, because OpenTint edits
+                    // the worn item's tint.
+                    tint.gameObject.SetActive(on && entry.Tintable && !hiddenView);
                     Ui.SetIdleColor(tint, Ui.Button);
 
                     bool tinted = !Tints.GetLocal(id).IsNone;
@@ -1108,8 +1109,9 @@ namespace CosmeticsMenuPlus
                 {
                     // Store only exposes a toggle, so only the ids whose state differs are
                     // toggled. ToList takes a copy because the set changes inside the loop.
+                    // Scrap stars are not undo steps, so their keys are left as they are.
                     foreach (string id in Store.Favorites.Union(state.Favorites).ToList())
-                        if (Store.Favorites.Contains(id) != state.Favorites.Contains(id)) Store.ToggleFavorite(id);
+                        if (!id.StartsWith("scrap:") && Store.Favorites.Contains(id) != state.Favorites.Contains(id)) Store.ToggleFavorite(id);
                 }
                 if (!state.Hidden.SetEquals(Store.Hidden))
                 {

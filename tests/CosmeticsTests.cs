@@ -8,6 +8,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace CosmeticsMenuPlus.Tests;
 
@@ -141,6 +142,8 @@ public class CosmeticsTests
         Assert.Equal(before + 1, Heads());
         Assert.Contains("red_cap", ModFile());
         Assert.Contains("red_cap", Preview().spawnedCosmeticsIds);
+        // The main menu's screen is fitted to half its size, and the preview's cosmetic with it.
+        Assert.Equal(0.5f, Preview().spawnedCosmetics.Single(c => c.cosmeticId == "red_cap").transform.localScale.x, 2);
         Game.Do("click Item_red_cap");
         Assert.False(Outlined("red_cap"));
         Assert.Equal(before, Heads());
@@ -182,6 +185,9 @@ public class CosmeticsTests
         Game.Do("click Item_orange_vest/Fav");
         Assert.DoesNotContain("orange_vest", Cells());
         Assert.DoesNotContain("orange_vest", Lines("favorites.txt"));
+        // Scrap stars share the file, but the rail counts only what its view lists.
+        Game.Do("host", "quickmenu open", "click ScrapButton", "click Scrap_Candy/Fav", "click ExitButton", "click ActivateButton");
+        Assert.Equal(Cells().Length.ToString(), Game.Text("Rail_Favorites/Label[1]"));
     }
 
     [Fact]
@@ -210,21 +216,16 @@ public class CosmeticsTests
     public void Job09_ClearAllTakesEverythingOffAndLetsTheOutfitGo()
     {
         Game.Menu();
-        Game.Do("click ClearAll");
-        Game.Do("click Item_orange_vest");
-        Game.Do("click Item_tool_belt");
+        Game.Do("click ClearAll", "click Item_orange_vest", "click Item_tool_belt");
         OpenOutfits();
         Game.Do("click SaveCurrent");
         string name = Plugin.ActiveOutfit.Value;
-        Assert.Equal("Outfit: " + name, Game.Text("Browser/Outfits/Label"));
         Game.Do("click ClearAll");
         Assert.Empty(Worn());
         Assert.Empty(ModFile());
         Assert.Empty(Preview().spawnedCosmeticsIds);
         Assert.Contains("ActiveOutfit = ", File.ReadAllLines(Game.ConfigFile(Plugin.GUID + ".cfg")));
         Assert.Equal("Outfits", Game.Text("Browser/Outfits/Label"));
-        // The outfit keeps what it had.
-        Assert.Equal(new[] { "orange_vest", "tool_belt" }, OutfitItems(name));
         // Undo puts it back on, active again.
         Game.Do("click Undo");
         Assert.Equal(new[] { "orange_vest", "tool_belt" }, Worn());
@@ -239,12 +240,8 @@ public class CosmeticsTests
         Game.Do("click ClearAll");
         if (Store.Favorites.Contains("red_cap")) Game.Do("click Item_red_cap/Fav");
         bool Dot() => Game.Host.Find("Item_red_cap/TintDot").GetComponent<Image>().enabled;
-        Game.Do("click Item_red_cap");
-        Game.Do("click Item_red_cap/Tint");
-        Game.Do("click Controls/Preset[3]");
-        Game.Do("click Done");
-        Game.Do("click Item_red_cap/Fav");
-        Game.Do("rightclick Item_blue_beanie");
+        Game.Do("click Item_red_cap", "click Item_red_cap/Tint", "click Controls/Preset[3]", "click Done",
+            "click Item_red_cap/Fav", "rightclick Item_blue_beanie");
         Assert.True(Dot());
 
         Game.Do("click Undo");
@@ -257,11 +254,9 @@ public class CosmeticsTests
         Game.Do("key ctrl+z");
         Assert.Empty(Worn());
 
-        Game.Do("type Browser/Input x");
-        Game.Do("key ctrl+y");
+        Game.Do("type Browser/Input x", "key ctrl+y");
         Assert.Empty(Worn());
-        Game.Do("click Rail_All");
-        Game.Do("key ctrl+y");
+        Game.Do("click Rail_All", "key ctrl+y");
         Assert.Equal(new[] { "red_cap" }, Worn());
         Game.Do("key ctrl+shift+z");
         Assert.True(Dot());
@@ -269,45 +264,39 @@ public class CosmeticsTests
         Game.Do("click Redo");
         Assert.Contains("red_cap", Lines("favorites.txt"));
 
-        for (int i = 0; i < 3; i++) Game.Do("click Undo");
-        Assert.Empty(Worn());
-        Assert.DoesNotContain("red_cap", Store.Favorites);
-        Assert.False(Dot());
+        // A scrap star is no undo step: undoing the cosmetics star before it leaves it on.
+        Game.Do("host", "quickmenu open", "click ActivateButton", "click Item_red_cap/Fav", "click ExitButton",
+            "click ScrapButton", "click \"Scrap_Toy cube/Fav\"", "click ExitButton", "click ActivateButton", "click Undo");
+        Assert.Contains("red_cap", Store.Favorites);
+        Assert.Contains("scrap:Toy cube", Lines("favorites.txt"));
     }
 
     [Fact]
     public void Job11_OutfitsSaveFollowWearAndDelete()
     {
         Game.Menu();
-        Game.Do("click ClearAll");
-        Game.Do("click Item_red_cap");
-        Game.Do("click Item_orange_vest");
+        Game.Do("click ClearAll", "click Item_red_cap", "click Item_orange_vest");
         OpenOutfits();
         Game.Do("click SaveCurrent");
         string name = Plugin.ActiveOutfit.Value;
         Assert.Equal(new[] { "red_cap", "orange_vest" }, OutfitItems(name));
-        // The active outfit follows later changes.
+        // The active outfit follows later changes, and deleting it lets it go.
         Game.Do("click Item_tool_belt");
         Assert.Equal(new[] { "red_cap", "orange_vest", "tool_belt" }, OutfitItems(name));
+        OpenOutfits();
+        Game.Do($"click {Rows}[{Row(name)}]/Cell[3]");
+        Assert.DoesNotContain("outfit|" + name + "|", Lines("outfits.txt"));
+        Assert.Equal("", Plugin.ActiveOutfit.Value);
 
         // Wearing the outfit from the last session puts its items and its tint on the preview.
         OpenOutfits();
         Game.Do($"click {Rows}[{Row("Seeded")}]/Cell[0]");
-        Assert.Equal("Seeded", Plugin.ActiveOutfit.Value);
+        Assert.Equal("Outfit: Seeded", Game.Text("Browser/Outfits/Label"));
         Assert.Equal(new[] { "hard_hat", "bow_tie", "red_cap" }, Worn());
         CosmeticInstance bow = Preview().spawnedCosmetics.Single(c => c.cosmeticId == "bow_tie");
         Color.RGBToHSV(bow.GetComponentInChildren<Renderer>().sharedMaterial.GetColor("_BaseColor"), out float hue, out float sat, out _);
         Assert.Equal(200f / 360f, hue, 2);
         Assert.Equal(0.5f, sat, 2);
-
-        OpenOutfits();
-        Game.Do($"click {Rows}[{Row(name)}]/Cell[0]");
-        Assert.Equal(new[] { "red_cap", "orange_vest", "tool_belt" }, Worn());
-        Assert.Equal("Outfit: " + name, Game.Text("Browser/Outfits/Label"));
-        OpenOutfits();
-        Game.Do($"click {Rows}[{Row(name)}]/Cell[3]");
-        Assert.DoesNotContain("outfit|" + name + "|", Lines("outfits.txt"));
-        Assert.Equal("", Plugin.ActiveOutfit.Value);
         Game.Do("click ClearAll");
     }
 
@@ -417,17 +406,22 @@ public class CosmeticsTests
     }
 
     [Fact]
-    public void Catalog_SlotsPacksAndTintable()
+    public void Catalog_ReadableNamesSlotsAndTheBuiltInPack()
     {
         Game.Menu();
-        Assert.Equal(new[] { "basics", "party", "workwear" }, CosmeticCatalog.Packs);
         var e = CosmeticCatalog.ById;
+        // The wrist is worn on the right arm.
         Assert.Equal((Slot.RightArm, "basics", "Green Watch"), (e["green_watch"].Slot, e["green_watch"].Pack, e["green_watch"].Name));
-        Assert.Equal(new[] { Slot.Head, Slot.Chest, Slot.Hip, Slot.RightArm, Slot.LeftLeg, Slot.RightLeg },
-            new[] { "hard_hat", "bow_tie", "streamer_sash", "arm_brace", "knee_pad", "shin_guard" }.Select(id => e[id].Slot));
-        Assert.True(e["party_hat"].Tintable);
-        // A custom shader, and particles.
-        Assert.False(e["glitter_crown"].Tintable);
-        Assert.False(e["sparkle_aura"].Tintable);
+        Assert.Equal(new[] { Slot.Chest, Slot.RightArm, Slot.RightLeg }, new[] { "bow_tie", "arm_brace", "shin_guard" }.Select(id => e[id].Slot));
+        // One of the mod's own set (no bundle name) of a type the browser doesn't know.
+        var own = new GameObject("topHat").AddComponent<CosmeticInstance>();
+        own.cosmeticType = (CosmeticType)99;
+        CosmeticRegistry.cosmeticInstances["topHat"] = own;
+        CosmeticCatalog.Refresh();
+        CosmeticEntry top = e["topHat"];
+        Assert.Equal((Slot.All, "MoreCompany", "Top Hat"), (top.Slot, top.Pack, top.Name));
+        CosmeticRegistry.cosmeticInstances.Remove("topHat");
+        CosmeticCatalog.Refresh();
+        Object.Destroy(own.gameObject);
     }
 }

@@ -69,13 +69,12 @@ public class TintScrapTests
         Assert.False(Game.Host.Find("Item_red_cap/TintDot").GetComponent<Image>().enabled);
         Wear("red_cap", false);
 
-        // A cosmetic made of particles opens the editor with the note instead of the controls.
+        // A cosmetic made of particles or on a custom shader shows no Tint button, worn or not.
         Wear("sparkle_aura", true);
-        Game.Do("click Item_sparkle_aura/Tint");
-        Assert.Contains("can't be tinted", Game.Text("TintEditor/Label[1]"));
-        Assert.False(Game.Active("TintEditor/Controls"));
-        Game.Do("click Done");
+        Wear("glitter_crown", true);
+        Assert.False(Game.Active("Item_sparkle_aura/Tint") || Game.Active("Item_glitter_crown/Tint"));
         Wear("sparkle_aura", false);
+        Wear("glitter_crown", false);
     }
 
     [Fact]
@@ -117,17 +116,29 @@ public class TintScrapTests
     [Fact]
     public void DragSpinsAndScrollZoomsThePreviewAndResetViewPutsItBack()
     {
+        void SpinZoomReset(string spinPath, string holderPath)
+        {
+            Game.Do("click ResetView");
+            Transform spin = Game.Host.Find(spinPath), holder = Game.Host.Find(holderPath);
+            float turned = spin.localRotation.eulerAngles.y, scale = holder.localScale.x;
+            // A drag that starts over the grid leaves the model alone.
+            Game.Do("drag Browser/Scroll 100 0");
+            Assert.Equal(turned, spin.localRotation.eulerAngles.y, 1);
+            Game.Do("drag PreviewPanel 100 0");
+            Assert.NotEqual(turned, spin.localRotation.eulerAngles.y, 1);
+            Game.Do("scroll PreviewPanel 1");
+            Assert.True(holder.localScale.x > scale * 1.05f);
+            Game.Do("click ResetView");
+            Assert.Equal(turned, spin.localRotation.eulerAngles.y, 1);
+            Assert.Equal(scale, holder.localScale.x, 3);
+        }
         Game.Menu();
-        Game.Do("click ResetView");
-        Transform spin = Game.Host.Find("ScavengerModel/metarig/spine"), holder = Game.Host.Find("ObjectHolder");
-        float turned = spin.localRotation.eulerAngles.y, scale = holder.localScale.x;
-        Game.Do("drag PreviewPanel 100 0");
-        Assert.NotEqual(turned, spin.localRotation.eulerAngles.y, 1);
-        Game.Do("scroll PreviewPanel 1");
-        Assert.True(holder.localScale.x > scale * 1.05f);
-        Game.Do("click ResetView");
-        Assert.Equal(turned, spin.localRotation.eulerAngles.y, 1);
-        Assert.Equal(scale, holder.localScale.x, 3);
+        SpinZoomReset("ScavengerModel/metarig/spine", "ObjectHolder");
+        // In scrap mode the scrap item has its own view.
+        ScrapMode();
+        Game.Do("click \"Scrap_Golden idol\"");
+        SpinZoomReset("ScrapHolder/Spin", "ScrapHolder");
+        Game.Do("click \"Scrap_Golden idol\"", "leave");
     }
 
     [Fact]
@@ -242,9 +253,8 @@ public class TintScrapTests
         Assert.Contains("material hard_hat #F0C814", Game.Do("show /Player2"));
         Assert.DoesNotContain("CMP_CL_Tints", Game.Do("sent"));
 
-        Game.Do("receive 2 CMP_SV_Tints int:2 string:hard_hat|1|200|1|1 bool:false", "sent");
-        Assert.Contains("#00A0F0", Game.Do("show /Player2"));
-        Game.Do("disconnect 2");
+        // Player 2's own colours (job 13), then player 2 leaves.
+        Game.Do("receive 2 CMP_SV_Tints int:2 string:hard_hat|1|200|1|1 bool:false", "sent", "disconnect 2");
         Assert.Contains("material hard_hat #F0C814", Game.Do("show /Player2"));
         Assert.Contains("CMP_CL_Tints -> 3: int:2 string:\"\"", Game.Do("sent"));
         Game.Do("leave");

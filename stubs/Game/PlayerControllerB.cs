@@ -10,7 +10,6 @@ public class PlayerControllerB : NetworkBehaviour
     public ulong playerClientId;
     public ulong actualClientId;
     public int currentSuitID;
-    public string playerUsername = "Player";
 
     // The game calls this when the local player has joined a game: the player becomes the local one.
     [MethodImpl(MethodImplOptions.NoInlining)]

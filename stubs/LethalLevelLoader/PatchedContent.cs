@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace LethalLevelLoader;
 
-public enum ContentType { Vanilla, Custom, Any }
+public enum ContentType { Vanilla, Custom }
 
 public class ExtendedItem
 {

@@ -21,7 +21,6 @@ public class CosmeticInstance : MonoBehaviour
 public class CosmeticApplication : MonoBehaviour
 {
     public ParentType parentType;
-    public bool detachedHead;
     public Transform head, hip, chest, lowerArmRight, shinLeft, shinRight;
     public List<CosmeticInstance> spawnedCosmetics = new List<CosmeticInstance>();
     public List<string> spawnedCosmeticsIds = new List<string>();
@@ -45,7 +44,6 @@ public class CosmeticApplication : MonoBehaviour
     public bool ApplyCosmetic(string cosmeticId, bool startEnabled)
     {
         if (!CosmeticRegistry.cosmeticInstances.TryGetValue(cosmeticId, out CosmeticInstance prefab) || spawnedCosmeticsIds.Contains(cosmeticId)) return false;
-        if (detachedHead && prefab.cosmeticType == CosmeticType.HAT) return false;
 
         GameObject spawned = Instantiate(prefab.gameObject);
         spawned.SetActive(startEnabled);

@@ -13,8 +13,6 @@ namespace UnityEngine
         [NonSerialized] private bool active = true;
         [NonSerialized] private int layerIndex;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -31,7 +29,6 @@ namespace UnityEngine
             layerIndex = layer;
         }
 
-        public GameObject gameObject => this;
         public Transform transform => (Transform)components[0];
         public int layer { get => layerIndex; set => layerIndex = value; }
         public bool activeSelf => active;
@@ -166,7 +163,6 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go.transform;
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
         public T[] GetComponents<T>() => go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
@@ -248,9 +244,6 @@ namespace UnityEngine
             c.Step();
             return c;
         }
-
-        public void StopCoroutine(Coroutine routine) => routine?.Stop();
-        public void StopCoroutine(IEnumerator routine) => Engine.routines.FirstOrDefault(c => c.owner == this && c.routine == routine)?.Stop();
 
         public void StopAllCoroutines()
         {

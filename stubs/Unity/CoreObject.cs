@@ -30,7 +30,6 @@ namespace UnityEngine
             set { if (this is Component c) c.gameObject.name = value; else objName = value ?? ""; }
         }
 
-        public int GetInstanceID() => id;
         public override string ToString() => name + " (" + GetType().FullName + ")";
         public override int GetHashCode() => id;
         public override bool Equals(object other) => (other == null || other is Object) && Same(this, other as Object);
@@ -83,7 +82,6 @@ namespace UnityEngine
 
         private static GameObject Owner(Object o) => o is Component c ? c.gameObject : o as GameObject;
 
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>(false).FirstOrDefault();
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
@@ -205,7 +203,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.WriteLine("Error: " + message);
         public static void LogException(Exception exception) => LogError(exception);
     }
@@ -215,6 +212,5 @@ namespace UnityEngine
         // The engine's built-in layers; the game's own layers are not known here.
         private static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI" };
         public static int NameToLayer(string layerName) => layerName == null ? -1 : Array.IndexOf(names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < names.Length ? names[layer] ?? "" : "";
     }
 }

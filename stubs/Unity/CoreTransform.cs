@@ -27,8 +27,6 @@ namespace UnityEngine
         public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
-        public void SetParent(Transform p) => SetParent(p, true);
-
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == parentLink) return;
@@ -71,7 +69,6 @@ namespace UnityEngine
             list.Insert(Mathf.Clamp(index, 0, list.Count), this);
         }
 
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         public Vector3 position
@@ -203,8 +200,6 @@ namespace UnityEngine
     public enum RenderMode
     {
         ScreenSpaceOverlay = 0,
-        ScreenSpaceCamera = 1,
-        WorldSpace = 2,
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -234,7 +229,6 @@ namespace UnityEngine
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
         public float aspect => (float)Screen.width / Screen.height;
-        public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled);
 
         // Half the view's height at distance z (camera space, unscaled as the engine's view matrix).
         private float HalfHeight(float z) => orthographic ? orthographicSize : z * Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
@@ -257,10 +251,7 @@ namespace UnityEngine
         }
     }
 
-    public sealed class Light : Behaviour
-    {
-        public float intensity { get; set; } = 1f;
-    }
+    public sealed class Light : Behaviour { }
 
     public static class RectTransformUtility
     {

@@ -34,13 +34,12 @@ namespace UnityEngine.EventSystems
 
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left = 0, Right = 1, Middle = 2 }
+        public enum InputButton { Left = 0, Right = 1 }
 
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
 
         public InputButton button { get; set; }
         public Vector2 position { get; set; }
-        public Vector2 delta { get; set; }
         public Vector2 scrollDelta { get; set; }
     }
 

@@ -11,8 +11,6 @@ namespace UnityEngine.Events
     {
         private List<Delegate> calls = new List<Delegate>();
         protected void Add(Delegate d) => calls.Add(d);
-        protected void Remove(Delegate d) => calls.RemoveAll(c => c.Equals(d));
-        public void RemoveAllListeners() => calls.Clear();
         // A snapshot, so a listener added during Invoke runs next time.
         protected Delegate[] Calls() => calls.ToArray();
 
@@ -29,7 +27,6 @@ namespace UnityEngine.Events
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => Add(call);
-        public void RemoveListener(UnityAction call) => Remove(call);
         public void Invoke() { foreach (UnityAction c in Calls()) c(); }
     }
 
@@ -37,7 +34,6 @@ namespace UnityEngine.Events
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => Add(call);
-        public void RemoveListener(UnityAction<T0> call) => Remove(call);
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> c in Calls()) c(arg0); }
     }
 }

@@ -8,12 +8,12 @@ using UnityEngine;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4 }
+    public enum Allocator { Temp }
 }
 
 namespace Unity.Netcode
 {
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { Reliable, ReliableSequenced, ReliableFragmentedSequenced }
 
     public class NetworkClient
     {
@@ -27,15 +27,12 @@ namespace Unity.Netcode
         public static NetworkManager Singleton { get; private set; }
 
         public bool IsServer { get; private set; }
-        public bool IsClient { get; private set; }
-        public bool IsHost => IsServer && IsClient;
         public bool IsConnectedClient { get; private set; }
         public ulong LocalClientId { get; private set; }
         public Dictionary<ulong, NetworkClient> ConnectedClients { get; } = new Dictionary<ulong, NetworkClient>();
         public IReadOnlyList<ulong> ConnectedClientsIds => ConnectedClients.Keys.ToList();
         public CustomMessagingManager CustomMessagingManager { get; private set; }
 
-        public event Action<ulong> OnClientConnectedCallback;
         public event Action<ulong> OnClientDisconnectCallback;
 
         private void Awake() => Singleton = this;
@@ -52,7 +49,6 @@ namespace Unity.Netcode
             Begin(false, 1);
             ConnectedClients[ServerClientId] = new NetworkClient { ClientId = ServerClientId };
             ConnectedClients[1] = new NetworkClient { ClientId = 1 };
-            OnClientConnectedCallback?.Invoke(1);
             return true;
         }
 
@@ -60,7 +56,7 @@ namespace Unity.Netcode
         {
             Shutdown();
             IsServer = server;
-            IsClient = IsConnectedClient = true;
+            IsConnectedClient = true;
             LocalClientId = localId;
             CustomMessagingManager = new CustomMessagingManager(this);
             if (server) ConnectRemoteClient(localId);
@@ -69,7 +65,7 @@ namespace Unity.Netcode
         // The messaging manager goes with the session, as in the engine.
         public void Shutdown(bool discardMessageQueue = false)
         {
-            IsServer = IsClient = IsConnectedClient = false;
+            IsServer = IsConnectedClient = false;
             LocalClientId = 0;
             ConnectedClients.Clear();
             CustomMessagingManager = null;
@@ -85,7 +81,6 @@ namespace Unity.Netcode
         public void ConnectRemoteClient(ulong id)
         {
             ConnectedClients[id] = new NetworkClient { ClientId = id };
-            OnClientConnectedCallback?.Invoke(id);
         }
     }
 
@@ -148,7 +143,6 @@ namespace Unity.Netcode
             => b = new Buffer { Data = new byte[size], Max = Math.Max(size, maxSize) };
 
         public int Capacity => b.Data.Length;
-        public int Length => b.Length;
 
         public void Dispose() { }
 
@@ -160,7 +154,6 @@ namespace Unity.Netcode
         }
 
         public static int GetWriteSize(int value) => sizeof(int);
-        public static int GetWriteSize(ulong value) => sizeof(ulong);
         public static int GetWriteSize(bool value) => sizeof(bool);
         public static int GetWriteSize(string s, bool oneByteChars = false) => sizeof(int) + s.Length * (oneByteChars ? 1 : sizeof(char));
 
@@ -248,10 +241,5 @@ namespace Unity.Netcode
         public virtual T Value { get; set; }
     }
 
-    public abstract class NetworkBehaviour : MonoBehaviour
-    {
-        public NetworkManager NetworkManager => NetworkManager.Singleton;
-        public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
-    }
+    public abstract class NetworkBehaviour : MonoBehaviour { }
 }

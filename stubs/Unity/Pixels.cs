@@ -5,11 +5,11 @@ using BigGustave;
 
 namespace UnityEngine
 {
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum FilterMode { Bilinear = 1 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
+    public enum TextureFormat { RGBA32 = 4 }
     public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
-    public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
+    public enum RenderTextureReadWrite { Default = 0, sRGB = 2 }
 
     public class Texture : Object
     {
@@ -40,8 +40,6 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             Resize(width, height);
@@ -59,7 +57,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color color) => pixels[Index(x, y)] = color;
-        public Color GetPixel(int x, int y) => pixels[Index(x, y)];
         public Color[] GetPixels() => (Color[])pixels.Clone();
         public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, pixels.Length);
 
@@ -71,12 +68,6 @@ namespace UnityEngine
         }
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) => isReadable &= !makeNoLongerReadable;
-
-        public bool Reinitialize(int width, int height)
-        {
-            Resize(width, height);
-            return true;
-        }
 
         // Reads from RenderTexture.active; with none it reads the screen, which is blank here.
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)

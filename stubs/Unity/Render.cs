@@ -1,6 +1,5 @@
 // Stand-in for the engine (Unity): shaders, materials (their properties are whatever was set), meshes and
 // renderers. Nothing is drawn.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -39,8 +38,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => props[name] = value;
         public Texture GetTexture(string name) => props.TryGetValue(name, out var v) ? v as Texture : null;
         public void SetTexture(string name, Texture value) => props[name] = value;
-        public float GetFloat(string name) => props.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public void SetFloat(string name, float value) => props[name] = value;
     }
 
     public sealed class Mesh : Object
@@ -50,30 +47,12 @@ namespace UnityEngine
 
     public sealed class MeshFilter : Component
     {
-        [NonSerialized] private Mesh owned;
         public Mesh sharedMesh { get; set; }
-
-        // The first read copies the shared mesh, as the engine does.
-        public Mesh mesh
-        {
-            get
-            {
-                if (sharedMesh != null && sharedMesh != owned)
-                {
-                    var name = sharedMesh.name;
-                    owned = sharedMesh = Instantiate(sharedMesh);
-                    owned.name = name + " Instance";
-                }
-                return sharedMesh;
-            }
-            set => sharedMesh = value;
-        }
     }
 
     public class Renderer : Component
     {
         private Material[] mats = new Material[0];
-        [NonSerialized] private HashSet<Material> owned;
         public bool enabled { get; set; } = true;
 
         public Material sharedMaterial
@@ -89,37 +68,6 @@ namespace UnityEngine
         }
 
         public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])value.Clone(); }
-
-        // Reading material(s) gives this renderer its own copies, once, as the engine does.
-        public Material material
-        {
-            get
-            {
-                if (mats.Length > 0) Own(0);
-                return sharedMaterial;
-            }
-            set => sharedMaterial = value;
-        }
-
-        public Material[] materials
-        {
-            get
-            {
-                for (var i = 0; i < mats.Length; i++) Own(i);
-                return sharedMaterials;
-            }
-            set => sharedMaterials = value;
-        }
-
-        private void Own(int i)
-        {
-            owned ??= new HashSet<Material>();
-            var m = mats[i];
-            if (m == null || owned.Contains(m)) return;
-            mats = (Material[])mats.Clone();
-            mats[i] = new Material(m) { name = m.name + " (Instance)" };
-            owned.Add(mats[i]);
-        }
     }
 
     public sealed class MeshRenderer : Renderer { }

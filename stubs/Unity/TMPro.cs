@@ -32,7 +32,7 @@ namespace TMPro
 
     public class TMP_InputField : Selectable
     {
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        public enum LineType { SingleLine }
         public class OnChangeEvent : UnityEvent<string> { }
         public class SubmitEvent : UnityEvent<string> { }
 

@@ -46,7 +46,7 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Simple }
 
         public Sprite sprite { get; set; }
         public Type type { get; set; }
@@ -145,7 +145,7 @@ namespace UnityEngine.UI
 
     public class Slider : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        public enum Direction { LeftToRight }
         public class SliderEvent : UnityEvent<float> { }
 
         private float m_MinValue;
@@ -175,7 +175,7 @@ namespace UnityEngine.UI
     // scrolling moves the content freely.
     public class ScrollRect : UIBehaviour, IScrollHandler
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum MovementType { Elastic, Clamped }
 
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }

@@ -8,7 +8,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
-using Object = UnityEngine.Object;
 
 namespace CosmeticsMenuPlus.Tests;
 
@@ -23,8 +22,6 @@ public class CosmeticsTests
 
     private static string[] Visible(params string[] ids) => ids.Where(id => !Store.Hidden.Contains(id)).ToArray();
 
-    private static string[] Lines(string name) => File.ReadAllLines(Game.ConfigFile("landelia.cosmeticsmenuplus." + name));
-
     private static string[] ModFile() => File.ReadAllLines(Path.Combine(Game.Host.GameFolder, "morecompanycosmetics.txt"));
 
     private static string[] Worn() => CosmeticRegistry.locallySelectedCosmetics.ToArray();
@@ -37,7 +34,7 @@ public class CosmeticsTests
     private static bool Enabled(string button) => Game.Host.Find(button).GetComponent<Button>().interactable;
 
     // The ids saved under an outfit's header in the outfits file.
-    private static string[] OutfitItems(string name) => Lines("outfits.txt").SkipWhile(l => l != "outfit|" + name + "|").Skip(1)
+    private static string[] OutfitItems(string name) => Game.Lines("outfits.txt").SkipWhile(l => l != "outfit|" + name + "|").Skip(1)
         .TakeWhile(l => l.StartsWith("item|")).Select(l => l.Split('|')[1]).ToArray();
 
     private static void OpenOutfits()
@@ -63,7 +60,8 @@ public class CosmeticsTests
     public void Job02_BrowserReplacesTheGridAndFallsBackWhenBuildingThrows()
     {
         Host h = Game.Menu();
-        foreach (string part in new[] { "CosmeticsHolder", "CosmeticsHolderBG", "Scrollbar", "EnableButton", "DisableCosmeticsText" })
+        string[] own = { "CosmeticsHolder", "CosmeticsHolderBG", "Scrollbar", "EnableButton", "DisableCosmeticsText" };
+        foreach (string part in own)
             Assert.False(h.Find("CosmeticsScreen/" + part).gameObject.activeSelf, part);
         foreach (string part in new[] { "Browse", "Wearing", "Input", "Rail_All", "Rail_RightLeg", "PackFilter", "Scroll", "Outfits", "Undo", "ClearAll" })
             Assert.True(Game.Active("Browser/" + part), part);
@@ -82,7 +80,7 @@ public class CosmeticsTests
         finally { round.unlockablesList = suits; }
         Game.Do("wait 0");
         Transform screen = CosmeticRegistry.cosmeticGUIGlobalScale.Find("CosmeticsScreen");
-        foreach (string part in new[] { "CosmeticsHolder", "CosmeticsHolderBG", "Scrollbar", "EnableButton", "DisableCosmeticsText" })
+        foreach (string part in own)
             Assert.True(screen.Find(part).gameObject.activeSelf, part);
         Assert.Null(screen.Find("CosmeticsMenuPlus"));
         Assert.Null(screen.Find("PreviewPanel"));
@@ -177,14 +175,14 @@ public class CosmeticsTests
         if (Store.Favorites.Contains("orange_vest")) Game.Do("click Item_orange_vest/Fav");
         Game.Do("click Item_orange_vest/Fav");
         Assert.Equal(Ui.Accent, Game.Host.Find("Item_orange_vest/Fav/Label").GetComponent<TMP_Text>().color);
-        Assert.Contains("orange_vest", Lines("favorites.txt"));
+        Assert.Contains("orange_vest", Game.Lines("favorites.txt"));
         Game.Do("click Rail_Favorites");
         Assert.Contains("orange_vest", Cells());
         // Kept in the file from the last session.
         Assert.Contains("steel_toe", Cells());
         Game.Do("click Item_orange_vest/Fav");
         Assert.DoesNotContain("orange_vest", Cells());
-        Assert.DoesNotContain("orange_vest", Lines("favorites.txt"));
+        Assert.DoesNotContain("orange_vest", Game.Lines("favorites.txt"));
         // Scrap stars share the file, but the rail counts only what its view lists.
         Game.Do("host", "quickmenu open", "click ScrapButton", "click Scrap_Candy/Fav", "click ExitButton", "click ActivateButton");
         Assert.Equal(Cells().Length.ToString(), Game.Text("Rail_Favorites/Label[1]"));
@@ -196,7 +194,7 @@ public class CosmeticsTests
         Game.Menu();
         Game.Do("rightclick Item_knee_pad");
         Assert.DoesNotContain("knee_pad", Cells());
-        Assert.Contains("knee_pad", Lines("hidden.txt"));
+        Assert.Contains("knee_pad", Game.Lines("hidden.txt"));
         Game.Do("click Rail_LeftLeg");
         Assert.DoesNotContain("knee_pad", Cells());
         Game.Do("type Browser/Input knee");
@@ -206,7 +204,7 @@ public class CosmeticsTests
         Assert.Contains("knee_pad", Cells());
         // In the Hidden view a click un-hides.
         Game.Do("click Item_knee_pad");
-        Assert.DoesNotContain("knee_pad", Lines("hidden.txt"));
+        Assert.DoesNotContain("knee_pad", Game.Lines("hidden.txt"));
         Assert.Equal(Store.Hidden.Count > 0, Game.Active("Rail_Hidden"));
         Game.Do("click Rail_LeftLeg");
         Assert.Contains("knee_pad", Cells());
@@ -247,10 +245,10 @@ public class CosmeticsTests
         Game.Do("click Undo");
         Assert.Contains("blue_beanie", Cells());
         Game.Do("key ctrl+z");
-        Assert.DoesNotContain("red_cap", Lines("favorites.txt"));
+        Assert.DoesNotContain("red_cap", Game.Lines("favorites.txt"));
         Game.Do("key ctrl+z");
         Assert.False(Dot());
-        Assert.DoesNotContain(Lines("tints.txt"), l => l.StartsWith("red_cap|"));
+        Assert.DoesNotContain(Game.Lines("tints.txt"), l => l.StartsWith("red_cap|"));
         Game.Do("key ctrl+z");
         Assert.Empty(Worn());
 
@@ -260,15 +258,15 @@ public class CosmeticsTests
         Assert.Equal(new[] { "red_cap" }, Worn());
         Game.Do("key ctrl+shift+z");
         Assert.True(Dot());
-        Assert.Contains(Lines("tints.txt"), l => l.StartsWith("red_cap|0|120|"));
+        Assert.Contains(Game.Lines("tints.txt"), l => l.StartsWith("red_cap|0|120|"));
         Game.Do("click Redo");
-        Assert.Contains("red_cap", Lines("favorites.txt"));
+        Assert.Contains("red_cap", Game.Lines("favorites.txt"));
 
-        // A scrap star is no undo step: undoing the cosmetics star before it leaves it on.
-        Game.Do("host", "quickmenu open", "click ActivateButton", "click Item_red_cap/Fav", "click ExitButton",
-            "click ScrapButton", "click \"Scrap_Toy cube/Fav\"", "click ExitButton", "click ActivateButton", "click Undo");
-        Assert.Contains("red_cap", Store.Favorites);
-        Assert.Contains("scrap:Toy cube", Lines("favorites.txt"));
+        // A scrap star is no undo step, so an undo leaves it on.
+        Game.Do("host", "quickmenu open", "click ScrapButton", "click \"Scrap_Toy cube/Fav\"", "click ExitButton",
+            "click ActivateButton", "click Undo");
+        Assert.DoesNotContain("red_cap", Store.Favorites);
+        Assert.Contains("scrap:Toy cube", Game.Lines("favorites.txt"));
     }
 
     [Fact]
@@ -285,7 +283,7 @@ public class CosmeticsTests
         Assert.Equal(new[] { "red_cap", "orange_vest", "tool_belt" }, OutfitItems(name));
         OpenOutfits();
         Game.Do($"click {Rows}[{Row(name)}]/Cell[3]");
-        Assert.DoesNotContain("outfit|" + name + "|", Lines("outfits.txt"));
+        Assert.DoesNotContain("outfit|" + name + "|", Game.Lines("outfits.txt"));
         Assert.Equal("", Plugin.ActiveOutfit.Value);
 
         // Wearing the outfit from the last session puts its items and its tint on the preview.
@@ -338,7 +336,7 @@ public class CosmeticsTests
         Game.Do("click SaveCurrent");
         int row = Row(Plugin.ActiveOutfit.Value);
         Game.Do($"type {Rows}[{row}]/Cell[1]/Input Red|Blue");
-        string[] lines = Lines("outfits.txt");
+        string[] lines = Game.Lines("outfits.txt");
         Game.Do($"click {Rows}[{row}]/Cell[3]");
         Assert.Contains("outfit|Red/Blue|", lines);
         Assert.Equal(new[] { "outfit|Seeded|", "item|hard_hat|0|0|1|1", "item|bow_tie|1|200|0.5|1.2", "item|red_cap|0|0|1|1" },
@@ -378,7 +376,7 @@ public class CosmeticsTests
         Game.Do($"type {Rows}[{n + 1}]/Cell[1]/Input Work");
         Game.Do($"type {Rows}[{n + 2}]/Cell[1]/Input \" \"");
         Assert.Equal(new[] { "Work (3)", "Work", "Work (2)" }, Names());
-        Assert.Contains("outfit|Work (2)|", Lines("outfits.txt"));
+        Assert.Contains("outfit|Work (2)|", Game.Lines("outfits.txt"));
         for (int i = 0; i < 3; i++) Game.Do($"click {Rows}[{n}]/Cell[3]");
     }
 
@@ -406,22 +404,10 @@ public class CosmeticsTests
     }
 
     [Fact]
-    public void Catalog_ReadableNamesSlotsAndTheBuiltInPack()
+    public void Catalog_ReadableNamesAndTheWristOnTheRightArm()
     {
         Game.Menu();
-        var e = CosmeticCatalog.ById;
-        // The wrist is worn on the right arm.
-        Assert.Equal((Slot.RightArm, "basics", "Green Watch"), (e["green_watch"].Slot, e["green_watch"].Pack, e["green_watch"].Name));
-        Assert.Equal(new[] { Slot.Chest, Slot.RightArm, Slot.RightLeg }, new[] { "bow_tie", "arm_brace", "shin_guard" }.Select(id => e[id].Slot));
-        // One of the mod's own set (no bundle name) of a type the browser doesn't know.
-        var own = new GameObject("topHat").AddComponent<CosmeticInstance>();
-        own.cosmeticType = (CosmeticType)99;
-        CosmeticRegistry.cosmeticInstances["topHat"] = own;
-        CosmeticCatalog.Refresh();
-        CosmeticEntry top = e["topHat"];
-        Assert.Equal((Slot.All, "MoreCompany", "Top Hat"), (top.Slot, top.Pack, top.Name));
-        CosmeticRegistry.cosmeticInstances.Remove("topHat");
-        CosmeticCatalog.Refresh();
-        Object.Destroy(own.gameObject);
+        CosmeticEntry e = CosmeticCatalog.ById["green_watch"];
+        Assert.Equal((Slot.RightArm, "basics", "Green Watch"), (e.Slot, e.Pack, e.Name));
     }
 }

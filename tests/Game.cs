@@ -45,6 +45,13 @@ internal static class Game
 
     public static string ConfigFile(string name) => Path.Combine(Host.GameFolder, "BepInEx", "config", name);
 
+    // One of the plugin's files in the config folder; a missing one reads as empty.
+    public static string[] Lines(string name)
+    {
+        string file = ConfigFile(Plugin.GUID + "." + name);
+        return File.Exists(file) ? File.ReadAllLines(file) : new string[0];
+    }
+
     // The main menu with the browser freshly opened on the cosmetics side: Browse tab, All slot,
     // no search, all packs.
     public static Host Menu()

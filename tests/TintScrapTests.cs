@@ -16,11 +16,6 @@ namespace CosmeticsMenuPlus.Tests;
 // the rules they rest on.
 public class TintScrapTests
 {
-    private const string Disabled = "landelia.cosmeticsmenuplus.scrap-disabled.txt";
-    private const string TintsFile = "landelia.cosmeticsmenuplus.tints.txt";
-
-    private static string[] Lines(string file) => File.Exists(Game.ConfigFile(file)) ? File.ReadAllLines(Game.ConfigFile(file)) : new string[0];
-
     // The browser as Game.Menu leaves it (Browse, All, all packs), opened in a hosted game; the
     // game's screen is built anew but keeps that view.
     private static void InGame()
@@ -56,16 +51,16 @@ public class TintScrapTests
         // Hue shift 120 turns the red cap (#C8281E) green.
         Game.Do("click Item_red_cap/Tint", "click Reset", "click Preset[3]", "wait 0.3");
         Assert.Contains("#1EC828", Game.Do("show head/red_cap(Clone)"));
-        Assert.Contains("red_cap|0|120|1|1", Lines(TintsFile));
+        Assert.Contains("red_cap|0|120|1|1", Game.Lines("tints.txt"));
         Game.Do("click ModeTint", "wait 0.3");
         Assert.Contains("#00C800", Game.Do("show head/red_cap(Clone)"));
-        Assert.Contains("red_cap|1|120|1|1", Lines(TintsFile));
+        Assert.Contains("red_cap|1|120|1|1", Game.Lines("tints.txt"));
         Game.Do("click Done");
         Assert.True(Game.Host.Find("Item_red_cap/TintDot").GetComponent<Image>().enabled);
 
         Game.Do("click Item_red_cap/Tint", "click Reset", "click Done");
         Assert.Contains("#C8281E", Game.Do("show head/red_cap(Clone)"));
-        Assert.DoesNotContain(Lines(TintsFile), l => l.StartsWith("red_cap|"));
+        Assert.DoesNotContain(Game.Lines("tints.txt"), l => l.StartsWith("red_cap|"));
         Assert.False(Game.Host.Find("Item_red_cap/TintDot").GetComponent<Image>().enabled);
         Wear("red_cap", false);
 
@@ -73,8 +68,7 @@ public class TintScrapTests
         Wear("sparkle_aura", true);
         Wear("glitter_crown", true);
         Assert.False(Game.Active("Item_sparkle_aura/Tint") || Game.Active("Item_glitter_crown/Tint"));
-        Wear("sparkle_aura", false);
-        Wear("glitter_crown", false);
+        Game.Do("click ClearAll");
     }
 
     [Fact]
@@ -107,7 +101,7 @@ public class TintScrapTests
         Assert.Contains("LOD1 material Hazard suit", Game.Do("show ObjectHolder"));
         Assert.Contains("LOD1 material Hazard suit", Game.Do("show /Player0"));
         string active = Plugin.ActiveOutfit.Value;
-        Assert.Contains("outfit|" + active + "|Hazard suit", Lines("landelia.cosmeticsmenuplus.outfits.txt"));
+        Assert.Contains("outfit|" + active + "|Hazard suit", Game.Lines("outfits.txt"));
 
         int row = Store.Outfits.FindIndex(o => o.Name == active);
         Game.Do("click Outfits", "click Browser/Outfits[1]/Scroll/Content/Outfit[" + row + "]/Cell[3]", "leave");
@@ -121,7 +115,7 @@ public class TintScrapTests
             Game.Do("click ResetView");
             Transform spin = Game.Host.Find(spinPath), holder = Game.Host.Find(holderPath);
             float turned = spin.localRotation.eulerAngles.y, scale = holder.localScale.x;
-            // A drag that starts over the grid leaves the model alone.
+            // A drag from the grid leaves the model alone.
             Game.Do("drag Browser/Scroll 100 0");
             Assert.Equal(turned, spin.localRotation.eulerAngles.y, 1);
             Game.Do("drag PreviewPanel 100 0");
@@ -138,7 +132,7 @@ public class TintScrapTests
         ScrapMode();
         Game.Do("click \"Scrap_Golden idol\"");
         SpinZoomReset("ScrapHolder/Spin", "ScrapHolder");
-        Game.Do("click \"Scrap_Golden idol\"", "leave");
+        Game.Do("click AllOn");
     }
 
     [Fact]
@@ -147,7 +141,7 @@ public class TintScrapTests
         ScrapMode();
         Assert.True(Game.Active("ScrapRail_All") && Game.Active("ScrapBar") && !Game.Active("Rail_All"));
         Game.Do("click AllOn", "click \"Scrap_Toy cube\"", "wait 1");
-        Assert.Equal(new[] { "Toy cube" }, Lines(Disabled));
+        Assert.Equal(new[] { "Toy cube" }, Game.Lines("scrap-disabled.txt"));
         Assert.Equal("1 off", Game.Text("ScrapRail_All/Label[1]"));
         Assert.Equal("Off  1", Game.Text("Wearing/Label"));
         Assert.Equal("Toy cube   $10-18   0 lb", Game.Text("CosmeticsScreen/Label"));
@@ -158,7 +152,7 @@ public class TintScrapTests
         Assert.Equal(128, Game.Host.Find("Scrap_Toy cube/Icon").GetComponent<RawImage>().texture.width);
 
         Game.Do("click \"Scrap_Toy cube\"");
-        Assert.Empty(Lines(Disabled));
+        Assert.Empty(Game.Lines("scrap-disabled.txt"));
         Game.Do("leave");
     }
 

@@ -25,12 +25,6 @@ public class BepInPlugin : Attribute
     public Version Version { get; }
 }
 
-[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-public class BepInDependency : Attribute
-{
-    public string DependencyGUID { get; }
-}
-
 public class PluginInfo
 {
     public BepInPlugin Metadata { get; internal set; }

@@ -27,8 +27,8 @@ public static class Chainloader
         UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
     }
 
-    // Sorted by GUID, then each plugin after the plugins it names as dependencies (BepInEx counts
-    // soft ones too when they are present); each plugin's Awake runs as it is added.
+    // Sorted by GUID, as BepInEx orders plugins that name no dependencies (none here do); each
+    // plugin's Awake runs as it is added.
     public static void Start(IEnumerable<Assembly> assemblies)
     {
         var plugins = new Dictionary<string, Type>();
@@ -38,18 +38,8 @@ public static class Chainloader
             if (meta != null && !t.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(t) && !plugins.ContainsKey(meta.GUID)) plugins[meta.GUID] = t;
         }
 
-        var order = new List<string>();
-        var seen = new HashSet<string>();
-        void Visit(string guid)
-        {
-            if (!plugins.ContainsKey(guid) || !seen.Add(guid)) return;
-            foreach (BepInDependency d in plugins[guid].GetCustomAttributes<BepInDependency>()) Visit(d.DependencyGUID);
-            order.Add(guid);
-        }
-        foreach (string guid in plugins.Keys.OrderBy(g => g, StringComparer.Ordinal)) Visit(guid);
-
         var log = new ManualLogSource("BepInEx");
-        foreach (string guid in order)
+        foreach (string guid in plugins.Keys.OrderBy(g => g, StringComparer.Ordinal))
         {
             BepInPlugin meta = plugins[guid].GetCustomAttribute<BepInPlugin>();
             log.LogInfo($"Loading [{meta.Name} {meta.Version}]");

@@ -107,6 +107,7 @@ internal static class ScrapThumbnails
         {
             return;
         }
+        Texture2D thumb = null;
         try
         {
             // The side is capped to the screen, so the clamps below always have a non-negative
@@ -122,7 +123,7 @@ internal static class ScrapThumbnails
             var rt = RenderTexture.GetTemporary(Size, Size, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
             // RenderTexture.active is global state, so it is restored in the finally block.
             var previous = RenderTexture.active;
-            var thumb = new Texture2D(Size, Size, TextureFormat.RGBA32, false) { name = "Scrap thumb " + key };
+            thumb = new Texture2D(Size, Size, TextureFormat.RGBA32, false) { name = "Scrap thumb " + key };
             try
             {
                 // The GPU blit does the downscale with filtering, which a CPU resize of the crop
@@ -151,6 +152,9 @@ internal static class ScrapThumbnails
         catch (Exception e)
         {
             Plugin.Log.LogWarning("Couldn't capture thumbnail for " + key + ": " + e.Message);
+            // Nothing throws once the thumb is stored, so a thumb made here is not stored and would
+            // leak.
+            if (thumb != null) Object.Destroy(thumb);
         }
         finally
         {

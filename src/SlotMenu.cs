@@ -398,13 +398,16 @@ namespace CosmeticsMenuPlus
             Transform screen = globalScale.Find("CosmeticsScreen");
             if (screen == null) return;
             foreach (string name in OriginalParts) screen.Find(name)?.gameObject.SetActive(true);
-            // Both objects are made under the screen, the preview panel outside the menu root, so
-            // each has to be destroyed here.
-            foreach (string extra in new[] { "CosmeticsMenuPlus", "PreviewPanel" })
+            // These objects are made under the screen, the preview panel, the scrap holder and the
+            // scrap info label outside the menu root, so each has to be destroyed here.
+            foreach (string extra in new[] { "CosmeticsMenuPlus", "PreviewPanel", "ScrapHolder", "Label" })
             {
                 Transform t = screen.Find(extra);
                 if (t != null) UnityEngine.Object.Destroy(t.gameObject);
             }
+            // The scrap button is a copy of the mod's button beside the screen.
+            Transform copy = globalScale.Find("ScrapButton");
+            if (copy != null) UnityEngine.Object.Destroy(copy.gameObject);
         }
 
         private static void BuildTabs()
@@ -1118,15 +1121,16 @@ namespace CosmeticsMenuPlus
                     foreach (string id in Store.Hidden.Union(state.Hidden).ToList()) Store.SetHidden(id, state.Hidden.Contains(id));
                 }
 
+                // Which outfit is active is part of the state too. It is set before the suit,
+                // because WearSuit saves into the active outfit.
+                Plugin.ActiveOutfit.Value = Store.Outfits.Any(o => o.Name == state.ActiveOutfit) ? state.ActiveOutfit : "";
+
                 if (inGame && state.Suit >= 0 && state.Suit != (LocalPlayer()?.currentSuitID ?? -1))
                 {
                     UnlockableSuit suit = AvailableSuits().FirstOrDefault(s => s.syncedSuitID.Value == state.Suit);
                     // The restoring flag is set, so WearSuit's own PushHistory does nothing.
                     if (suit != null) WearSuit(suit, state.Suit, true);
                 }
-
-                // Which outfit is active is part of the state too.
-                Plugin.ActiveOutfit.Value = Store.Outfits.Any(o => o.Name == state.ActiveOutfit) ? state.ActiveOutfit : "";
 
                 // Runs after the active outfit is set, so the restored outfit is the one saved.
                 AutoSaveOutfit();

@@ -18,15 +18,16 @@ internal struct Tint
 
     /// <summary>
     /// Compared with tolerances so values that went through the text format still count as neutral.
+    /// Hue wraps, so a hue just under 360 is next to 0.
     /// </summary>
     public bool IsNone =>
         Mode == TintMode.HueShift
-        && Mathf.Abs(Hue) < 0.5f
+        && (Mathf.Abs(Hue) < 0.5f || Hue > 359.5f)
         && Mathf.Abs(Saturation - 1f) < 0.01f
         && Mathf.Abs(Brightness - 1f) < 0.01f;
 
     // Two tints that look the same have the same key.
-    public string Key => string.Format("{0}:{1}:{2:0.00}:{3:0.00}", (int)Mode, Mathf.RoundToInt(Hue), Saturation, Brightness);
+    public string Key => string.Format("{0}:{1}:{2:0.00}:{3:0.00}", (int)Mode, Mathf.RoundToInt(Hue) % 360, Saturation, Brightness);
 
     /// <summary>
     /// Hue wraps at 360 (360 → 0, 450 → 0.25); brightness scales the RGB and can push it above 1.

@@ -103,8 +103,14 @@ public class TintScrapTests
         string active = Plugin.ActiveOutfit.Value;
         Assert.Contains("outfit|" + active + "|Hazard suit", Game.Lines("outfits.txt"));
 
+        // A second outfit in another suit; undoing the wearing of the first leaves its suit alone.
+        Game.Do("click Outfits", "click SaveCurrent", "click Suit_0");
+        string rows = "Browser/Outfits[1]/Scroll/Content/Outfit[", other = Plugin.ActiveOutfit.Value;
         int row = Store.Outfits.FindIndex(o => o.Name == active);
-        Game.Do("click Outfits", "click Browser/Outfits[1]/Scroll/Content/Outfit[" + row + "]/Cell[3]", "leave");
+        Game.Do("click " + rows + row + "]/Cell[0]", "click Undo");
+        Assert.Equal((0, other), (StartOfRound.Instance.localPlayerController.currentSuitID, Plugin.ActiveOutfit.Value));
+        Assert.Contains("outfit|" + active + "|Hazard suit", Game.Lines("outfits.txt"));
+        Game.Do("click Outfits", "click " + rows + (row + 1) + "]/Cell[3]", "click " + rows + row + "]/Cell[3]", "leave");
     }
 
     [Fact]

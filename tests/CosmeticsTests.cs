@@ -14,7 +14,7 @@ namespace CosmeticsMenuPlus.Tests;
 // Jobs 1-11 (the cosmetics browser) driven as a user would, then the rules they rest on.
 public class CosmeticsTests
 {
-    private const string Rows = "Browser/Outfits[1]/Scroll/Content/Outfit";
+    internal const string Rows = "Browser/Outfits[1]/Scroll/Content/Outfit";
 
     // The ids of the cells the grid shows, in order.
     private static string[] Cells() => Game.Host.Find("Browser/Scroll/Content").Cast<Transform>()
@@ -42,7 +42,7 @@ public class CosmeticsTests
         if (!Game.Active("Browser/Outfits[1]")) Game.Do("click Browser/Outfits");
     }
 
-    private static int Row(string name) => Store.Outfits.FindIndex(o => o.Name == name);
+    internal static int Row(string name) => Store.Outfits.FindIndex(o => o.Name == name);
 
     [Fact]
     public void Job01_PluginStartBindsConfigPatchesAndLogs()

@@ -105,12 +105,12 @@ public class TintScrapTests
 
         // A second outfit in another suit; undoing the wearing of the first leaves its suit alone.
         Game.Do("click Outfits", "click SaveCurrent", "click Suit_0");
-        string rows = "Browser/Outfits[1]/Scroll/Content/Outfit[", other = Plugin.ActiveOutfit.Value;
-        int row = Store.Outfits.FindIndex(o => o.Name == active);
-        Game.Do("click " + rows + row + "]/Cell[0]", "click Undo");
+        string other = Plugin.ActiveOutfit.Value;
+        Game.Do($"click {CosmeticsTests.Rows}[{CosmeticsTests.Row(active)}]/Cell[0]", "click Undo");
         Assert.Equal((0, other), (StartOfRound.Instance.localPlayerController.currentSuitID, Plugin.ActiveOutfit.Value));
         Assert.Contains("outfit|" + active + "|Hazard suit", Game.Lines("outfits.txt"));
-        Game.Do("click Outfits", "click " + rows + (row + 1) + "]/Cell[3]", "click " + rows + row + "]/Cell[3]", "leave");
+        Game.Do("click Outfits", $"click {CosmeticsTests.Rows}[{CosmeticsTests.Row(other)}]/Cell[3]",
+            $"click {CosmeticsTests.Rows}[{CosmeticsTests.Row(active)}]/Cell[3]", "leave");
     }
 
     [Fact]

@@ -23,7 +23,7 @@ internal static class DisplayScale
     [HarmonyPostfix]
     private static void Postfix(CosmeticApplication __instance, bool __result)
     {
-        if (!__result || __instance.parentType != ParentType.Display || model == null || capturedScale <= 0f) return;
+        if (!__result || __instance.parentType != ParentType.DisplayGuy || model == null || capturedScale <= 0f) return;
         float ratio = model.lossyScale.x / capturedScale;
         if (Mathf.Abs(ratio - 1f) < 0.001f) return;
         // The cosmetic just spawned is the last in the list.

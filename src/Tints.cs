@@ -112,12 +112,12 @@ internal static class Tints
     {
         switch (app.parentType)
         {
-            case ParentType.Display: return DisplayOwner;
+            case ParentType.DisplayGuy: return DisplayOwner;
             // Any parent that can't be resolved to a player gives int.MinValue, which ApplyTo
             // leaves untinted.
             case ParentType.Player: { PlayerControllerB p = app.GetComponentInParent<PlayerControllerB>(); return p != null ? (int)p.playerClientId : int.MinValue; }
-            case ParentType.DeadBodyInfo: { DeadBodyInfo b = app.GetComponentInParent<DeadBodyInfo>(); return b != null && b.playerScript != null ? (int)b.playerScript.playerClientId : int.MinValue; }
-            case ParentType.Mask: { MaskedPlayerEnemy m = app.GetComponentInParent<MaskedPlayerEnemy>(); return m != null && m.mimickingPlayer != null ? (int)m.mimickingPlayer.playerClientId : int.MinValue; }
+            case ParentType.DeadBody: { DeadBodyInfo b = app.GetComponentInParent<DeadBodyInfo>(); return b != null && b.playerScript != null ? (int)b.playerScript.playerClientId : int.MinValue; }
+            case ParentType.MaskedEnemy: { MaskedPlayerEnemy m = app.GetComponentInParent<MaskedPlayerEnemy>(); return m != null && m.mimickingPlayer != null ? (int)m.mimickingPlayer.playerClientId : int.MinValue; }
             default: return int.MinValue;
         }
     }

@@ -9,7 +9,7 @@ namespace MoreCompany.Cosmetics;
 
 public enum CosmeticType { HAT, WRIST, CHEST, R_LOWER_ARM, HIP, L_SHIN, R_SHIN }
 
-public enum ParentType { Player, DeadBodyInfo, Mask, Display }
+public enum ParentType { Player, DeadBody, MaskedEnemy, DisplayGuy }
 
 public class CosmeticInstance : MonoBehaviour
 {
@@ -37,7 +37,7 @@ public class CosmeticApplication : MonoBehaviour
         shinRight = Bone("shin.R");
         // The preview dresses itself when its screen first opens; shown at once, since nothing
         // else here turns them on.
-        if (parentType == ParentType.Display) CosmeticRegistry.UpdateCosmeticsOnDisplayGuy(true);
+        if (parentType == ParentType.DisplayGuy) CosmeticRegistry.UpdateCosmeticsOnDisplayGuy(true);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -90,7 +90,7 @@ public class CosmeticRegistry
 
         // The preview model dresses itself when the screen first opens (its Awake).
         displayGuyCosmeticApplication = model.Find("metarig").gameObject.AddComponent<CosmeticApplication>();
-        displayGuyCosmeticApplication.parentType = ParentType.Display;
+        displayGuyCosmeticApplication.parentType = ParentType.DisplayGuy;
 
         if (menuIsInGame)
         {

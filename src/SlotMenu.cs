@@ -425,9 +425,7 @@ namespace CosmeticsMenuPlus
             float y = 185f;
             foreach (Slot s in RailSlots)
             {
-                // Copied into a local so each button's lambda keeps its own slot.
-                Slot captured = s;
-                Button b = Ui.MakeButton(left, "Rail_" + s, new Vector2(-239f, y), new Vector2(122f, 32f), null, () => SelectSlot(captured));
+                Button b = Ui.MakeButton(left, "Rail_" + s, new Vector2(-239f, y), new Vector2(122f, 32f), null, () => SelectSlot(s));
                 Ui.Label(b.transform, CosmeticCatalog.SlotLabel(s), 14f, Ui.Text, TextAlignmentOptions.Left,
                     new Vector2(-12f, 0f), new Vector2(90f, 30f));
                 TextMeshProUGUI count = Ui.Label(b.transform, "", 13f, Ui.TextMuted, TextAlignmentOptions.Right,
@@ -478,9 +476,8 @@ namespace CosmeticsMenuPlus
             // behind the model.
             panel.SetSiblingIndex(holder.GetSiblingIndex());
             // Centre the model on the preview panel.
-            Vector3 hp = holder.localPosition;
             // Only x and y move. The holder's z is kept.
-            holder.localPosition = new Vector3(PreviewPos.x, 0f, hp.z);
+            holder.localPosition = new Vector3(PreviewPos.x, 0f, holder.localPosition.z);
 
             Ui.MakeButton(root, "ResetView", new Vector2(PreviewPos.x + 95f, -228f), new Vector2(100f, 30f), "Reset view", () => (scrapMode ? scrapPreview : preview)?.ResetView(), 12f);
             suitButton = Ui.MakeButton(root, "ChangeSuit", new Vector2(PreviewPos.x - 23f, -228f), new Vector2(120f, 30f), "Change suit", ToggleSuitPicker, 12f);
@@ -910,10 +907,9 @@ namespace CosmeticsMenuPlus
                 // The unlockable's material and name are preferred. The suit object's own material
                 // is used when the id is out of range.
                 UnlockableItem item = suitId >= 0 && suitId < unlockables.Count ? unlockables[suitId] : null;
-                UnlockableSuit target = suit;
 
                 Button cell = Ui.MakeButton(content, "Suit_" + suitId, Vector2.zero, Vector2.zero, null,
-                    () => WearSuit(target, suitId));
+                    () => WearSuit(suit, suitId));
 
                 Outline outline = cell.gameObject.AddComponent<Outline>();
                 outline.effectColor = Ui.Accent;
@@ -1396,9 +1392,8 @@ namespace CosmeticsMenuPlus
             float y = 185f;
             foreach (var (filter, label) in ScrapRail)
             {
-                ScrapFilter captured = filter;
                 Button b = Ui.MakeButton(left, "ScrapRail_" + filter, new Vector2(-239f, y), new Vector2(122f, 32f),
-                    null, () => SelectScrapFilter(captured));
+                    null, () => SelectScrapFilter(filter));
                 Ui.Label(b.transform, label, 14f, Ui.Text, TextAlignmentOptions.Left,
                     new Vector2(-12f, 0f), new Vector2(90f, 30f));
                 TextMeshProUGUI count = Ui.Label(b.transform, "", 13f, Ui.TextMuted, TextAlignmentOptions.Right,
@@ -1666,11 +1661,8 @@ namespace CosmeticsMenuPlus
             grid.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
             grid.constraintCount = GridColumns;
 
-            foreach (ScrapEntry entry in items)
+            foreach (ScrapEntry e in items)
             {
-                // A local copy, so each cell's lambda keeps its own entry.
-                ScrapEntry e = entry;
-
                 // The whole cell toggles whether the item may spawn.
                 Button cell = Ui.MakeButton(content, "Scrap_" + e.Key, Vector2.zero, Vector2.zero, null,
                     () => ToggleScrap(e));
@@ -2124,9 +2116,8 @@ namespace CosmeticsMenuPlus
             brightSlider = SliderRow(controls, "Brightness", -5f, 0.3f, 1.7f, null, v => { editing.Brightness = v; Changed(); }, out brightValue);
 
             float x = -175f;
-            foreach (float hue in PresetHues)
+            foreach (float h in PresetHues)
             {
-                float h = hue;
                 // Setting the slider value runs its listener, so a preset goes through Changed
                 // like dragging does.
                 Button preset = Ui.MakeButton(controls, "Preset", new Vector2(x, -55f), new Vector2(36f, 36f), null, () => hueSlider.value = h);

@@ -107,7 +107,7 @@ internal static class Ui
 
         if (text != null)
         {
-            var label = Label(rt, text, fontSize, Text, align: TextAlignmentOptions.Center);
+            Label(rt, text, fontSize, Text, align: TextAlignmentOptions.Center);
         }
         return btn;
     }

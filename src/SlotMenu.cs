@@ -68,7 +68,7 @@ namespace CosmeticsMenuPlus
         /// Each rail button is paired with the label that shows its count. Build clears this
         /// because a rebuilt screen makes new buttons.
         /// </summary>
-        private static readonly Dictionary<Slot, (Button, TextMeshProUGUI)> railButtons = new Dictionary<Slot, (Button, TextMeshProUGUI)>();
+        private static readonly Dictionary<Slot, (Button row, TextMeshProUGUI count)> railButtons = new Dictionary<Slot, (Button row, TextMeshProUGUI count)>();
         /// <summary>
         /// One closure per grid cell that re-colours it from the current state. Refresh clears this
         /// list together with the cells so no closure points at a destroyed cell.
@@ -251,8 +251,8 @@ namespace CosmeticsMenuPlus
             (ScrapFilter.Valuable, "Worth 80+"),
         };
 
-        private static readonly Dictionary<ScrapFilter, (Button, TextMeshProUGUI)> scrapRailButtons =
-            new Dictionary<ScrapFilter, (Button, TextMeshProUGUI)>();
+        private static readonly Dictionary<ScrapFilter, (Button row, TextMeshProUGUI count)> scrapRailButtons =
+            new Dictionary<ScrapFilter, (Button row, TextMeshProUGUI count)>();
         private static ScrapFilter scrapFilter = ScrapFilter.All;
 
         /// <summary>
@@ -1553,9 +1553,9 @@ namespace CosmeticsMenuPlus
         private static void ApplyModeChrome()
         {
             foreach (var pair in railButtons)
-                pair.Value.Item1.gameObject.SetActive(!scrapMode && (pair.Key != Slot.Hidden || Store.Hidden.Count > 0));
+                pair.Value.row.gameObject.SetActive(!scrapMode && (pair.Key != Slot.Hidden || Store.Hidden.Count > 0));
             foreach (var pair in scrapRailButtons)
-                pair.Value.Item1.gameObject.SetActive(scrapMode);
+                pair.Value.row.gameObject.SetActive(scrapMode);
 
             outfitButton.gameObject.SetActive(!scrapMode);
             undoButton.gameObject.SetActive(!scrapMode);
@@ -1714,11 +1714,11 @@ namespace CosmeticsMenuPlus
 
             foreach (var pair in scrapRailButtons)
             {
-                Ui.SetIdleColor(pair.Value.Item1, pair.Key == scrapFilter && query.Length == 0 ? Ui.AccentDim : Ui.Button);
+                Ui.SetIdleColor(pair.Value.row, pair.Key == scrapFilter && query.Length == 0 ? Ui.AccentDim : Ui.Button);
                 // Counts switched-off items across the whole catalog for each filter. The source
                 // and search are ignored.
                 int off = ScrapCatalog.Entries.Count(e => InScrapFilter(e, pair.Key) && !ScrapCatalog.IsEnabled(e.Key));
-                pair.Value.Item2.text = off > 0 ? off + " off" : "";
+                pair.Value.count.text = off > 0 ? off + " off" : "";
             }
             int total = ScrapCatalog.Entries.Count(e => !ScrapCatalog.IsEnabled(e.Key));
             wearingTab.GetComponentInChildren<TextMeshProUGUI>().text = total > 0 ? "Off  " + total : "Off";
@@ -2108,8 +2108,8 @@ namespace CosmeticsMenuPlus
 
             tintControls = Ui.Rect("Controls", tintPanel, Vector2.zero, TintSize).gameObject;
             Transform controls = tintControls.transform;
-            shiftButton = Ui.MakeButton(controls, "ModeShift", new Vector2(-80f, 125f), new Vector2(150f, 30f), "Hue shift", () => SetMode(TintMode.HueShift), 14f);
-            tintModeButton = Ui.MakeButton(controls, "ModeTint", new Vector2(80f, 125f), new Vector2(150f, 30f), "Tint", () => SetMode(TintMode.Tint), 14f);
+            shiftButton = Ui.MakeButton(controls, "ModeShift", new Vector2(-80f, 125f), new Vector2(150f, 30f), "Hue shift", () => SetTintMode(TintMode.HueShift), 14f);
+            tintModeButton = Ui.MakeButton(controls, "ModeTint", new Vector2(80f, 125f), new Vector2(150f, 30f), "Tint", () => SetTintMode(TintMode.Tint), 14f);
 
             hueSlider = SliderRow(controls, "Hue", 75f, 0f, 360f, Ui.HueTexture(), v => { editing.Hue = v; Changed(); }, out hueValue);
             satSlider = SliderRow(controls, "Saturation", 35f, 0f, 2f, null, v => { editing.Saturation = v; Changed(); }, out satValue);
@@ -2189,9 +2189,8 @@ namespace CosmeticsMenuPlus
             TintDebounce.FlushNow();
         }
 
-        private static void SetMode(TintMode mode)
+        private static void SetTintMode(TintMode mode)
         {
-            // Lives with the tint editor but is an overload of the mode-switch SetMode(bool).
             editing.Mode = mode;
             SyncControls();
             Changed();

@@ -137,13 +137,13 @@ internal static class Tints
     // Re-colours EVERY currently spawned cosmetic for one owner.
     public static void ReapplyOwner(int owner)
     {
-        int local_ = LocalPlayerId();
+        int localId = LocalPlayerId();
 
         foreach (CosmeticApplication app in UnityEngine.Object.FindObjectsOfType<CosmeticApplication>(true))
         {
             int o = OwnerOf(app);
             // Displays show the local player, so the two count as the same owner.
-            if (o != owner && !(owner == DisplayOwner && o == local_) && !(owner == local_ && o == DisplayOwner)) continue;
+            if (o != owner && !(owner == DisplayOwner && o == localId) && !(owner == localId && o == DisplayOwner)) continue;
 
             // FindObjectsOfType(true) includes inactive objects, so hidden displays are recoloured
             // too.
@@ -156,11 +156,11 @@ internal static class Tints
     // Just ONE id, on everything in the game showing you.
     public static void ReapplyLocal(string id)
     {
-        int local_ = LocalPlayerId();
+        int localId = LocalPlayerId();
         foreach (CosmeticApplication app in UnityEngine.Object.FindObjectsOfType<CosmeticApplication>(true))
         {
             int o = OwnerOf(app);
-            if (o != DisplayOwner && o != local_) continue;
+            if (o != DisplayOwner && o != localId) continue;
             for (int i = 0; i < app.spawnedCosmeticsIds.Count; i++)
                 if (app.spawnedCosmeticsIds[i] == id) ApplyTo(app, i);
         }

@@ -66,7 +66,7 @@ internal struct Tint
         id = p[0];
         tint = new Tint
         {
-            Mode = mode == 1 ? TintMode.Tint : TintMode.HueShift,
+            Mode = mode == (int)TintMode.Tint ? TintMode.Tint : TintMode.HueShift,
             Hue = Mathf.Repeat(hue, 360f),
             Saturation = Mathf.Clamp(saturation, 0f, 2f),
             Brightness = Mathf.Clamp(brightness, 0.3f, 1.7f)

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace CosmeticsMenuPlus.Tests;
 
-// Jobs 1-11 (the cosmetics browser) driven as a user would, then the rules they rest on.
+// The cosmetics browser driven as a user would, then the rules it rests on.
 public class CosmeticsTests
 {
     internal const string Rows = "Browser/Outfits[1]/Scroll/Content/Outfit";
@@ -45,7 +45,7 @@ public class CosmeticsTests
     internal static int Row(string name) => Store.Outfits.FindIndex(o => o.Name == name);
 
     [Fact]
-    public void Job01_PluginStartBindsConfigPatchesAndLogs()
+    public void PluginStartBindsConfigPatchesAndLogs()
     {
         Game.Menu();
         string cfg = File.ReadAllText(Game.ConfigFile(Plugin.GUID + ".cfg"));
@@ -57,7 +57,7 @@ public class CosmeticsTests
     }
 
     [Fact]
-    public void Job02_BrowserReplacesTheGridAndFallsBackWhenBuildingThrows()
+    public void BrowserReplacesTheGridAndFallsBackWhenBuildingThrows()
     {
         Host h = Game.Menu();
         string[] own = { "CosmeticsHolder", "CosmeticsHolderBG", "Scrollbar", "EnableButton", "DisableCosmeticsText" };
@@ -88,7 +88,7 @@ public class CosmeticsTests
     }
 
     [Fact]
-    public void Job03_BrowseBySlotAndPackAndRememberTheSlot()
+    public void BrowseBySlotAndPackAndRememberTheSlot()
     {
         string[] hats = { "blue_beanie", "glitter_crown", "hard_hat", "party_hat", "red_cap" };
         Game.Menu();
@@ -107,7 +107,7 @@ public class CosmeticsTests
     }
 
     [Fact]
-    public void Job04_SearchAfterTypingPausesByNamePackOrId()
+    public void SearchAfterTypingPausesByNamePackOrId()
     {
         Game.Menu();
         Game.Do("click Rail_Head");
@@ -129,7 +129,7 @@ public class CosmeticsTests
     }
 
     [Fact]
-    public void Job05_ClickWearsThenTakesOff()
+    public void ClickWearsThenTakesOff()
     {
         Game.Menu();
         if (CosmeticRegistry.IsEquipped("red_cap")) Game.Do("click Item_red_cap");
@@ -150,7 +150,7 @@ public class CosmeticsTests
     }
 
     [Fact]
-    public void Job06_CurrentListsWornThenTakenOffBySlot()
+    public void CurrentListsWornThenTakenOffBySlot()
     {
         Game.Menu();
         Game.Do("click ClearAll");
@@ -169,7 +169,7 @@ public class CosmeticsTests
     }
 
     [Fact]
-    public void Job07_FavoritesStarListAndFile()
+    public void FavoritesStarListAndFile()
     {
         Game.Menu();
         if (Store.Favorites.Contains("orange_vest")) Game.Do("click Item_orange_vest/Fav");
@@ -189,7 +189,7 @@ public class CosmeticsTests
     }
 
     [Fact]
-    public void Job08_HideAndUnhide()
+    public void HideAndUnhide()
     {
         Game.Menu();
         Game.Do("rightclick Item_knee_pad");
@@ -211,7 +211,7 @@ public class CosmeticsTests
     }
 
     [Fact]
-    public void Job09_ClearAllTakesEverythingOffAndLetsTheOutfitGo()
+    public void ClearAllTakesEverythingOffAndLetsTheOutfitGo()
     {
         Game.Menu();
         Game.Do("click ClearAll", "click Item_orange_vest", "click Item_tool_belt");
@@ -232,7 +232,7 @@ public class CosmeticsTests
     }
 
     [Fact]
-    public void Job10_UndoRedoButtonsAndKeysButNotWhileTyping()
+    public void UndoRedoButtonsAndKeysButNotWhileTyping()
     {
         Game.Menu();
         Game.Do("click ClearAll");
@@ -270,7 +270,7 @@ public class CosmeticsTests
     }
 
     [Fact]
-    public void Job11_OutfitsSaveFollowWearAndDelete()
+    public void OutfitsSaveFollowWearAndDelete()
     {
         Game.Menu();
         Game.Do("click ClearAll", "click Item_red_cap", "click Item_orange_vest");

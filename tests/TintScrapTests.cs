@@ -12,8 +12,8 @@ using Object = UnityEngine.Object;
 
 namespace CosmeticsMenuPlus.Tests;
 
-// Jobs 12-18 (tints, tint sync, suits, preview, scrap library, spawn filter, corner buttons) and
-// the rules they rest on.
+// Tints, tint sync, suits, the preview, the scrap library, the spawn filter and the corner buttons,
+// driven as a user would, and the rules they rest on.
 public class TintScrapTests
 {
     // The browser as Game.Menu leaves it (Browse, All, all packs), opened in a hosted game; the
@@ -253,7 +253,7 @@ public class TintScrapTests
         Assert.Contains("material hard_hat #F0C814", Game.Do("show /Player2"));
         Assert.DoesNotContain("CMP_CL_Tints", Game.Do("sent"));
 
-        // Player 2's own colours (job 13), then player 2 leaves.
+        // Player 2's own colours, then player 2 leaves.
         Game.Do("receive 2 CMP_SV_Tints int:2 string:hard_hat|1|200|1|1 bool:false", "sent", "disconnect 2");
         Assert.Contains("material hard_hat #F0C814", Game.Do("show /Player2"));
         Assert.Contains("CMP_CL_Tints -> 3: int:2 string:\"\"", Game.Do("sent"));
